@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace DalvoZa.Windows.Controls.Pert
+{
+	/// <summary>
+	/// Placeholder control for a dependency line; it has no members of its own and relies on its
+	/// template and style.
+	/// </summary>
+	public class DependencyLinePresenter : Control
+	{
+		public DependencyLinePresenter()
+		{
+		}
+	}
+}

@@ -1,0 +1,18 @@
+namespace DalvoZa.Windows.Controls.Pert
+{
+	using System.Windows;
+	using System.Windows.Controls;
+
+	/// <summary>
+	/// Presents a PertChart task event (milestone).
+	/// </summary>
+	public class TaskEventPresenter : Control
+	{
+		/// <summary>
+		/// Initializes a TaskEventPresenter instance.
+		/// </summary>
+		public TaskEventPresenter()
+		{
+		}
+	}
+}
