@@ -9,8 +9,6 @@ using System.Threading;
 using System.ComponentModel;
 using DalvoZa.Windows.Data;
 using DalvoZa.ComponentModel;
-using DalvoZa.Collections.ObjectModel;
-using DalvoZa.Windows.Controls.Commands;
 
 namespace DalvoZa.Windows.Controls
 {

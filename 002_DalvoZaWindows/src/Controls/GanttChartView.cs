@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Linq;
-using DalvoZa.ProjectData;
 
 namespace DalvoZa.Windows.Controls
 {

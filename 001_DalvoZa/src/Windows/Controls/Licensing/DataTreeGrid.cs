@@ -1,5 +1,4 @@
 using DalvoZa.Windows;
-using DalvoZa.Windows.Controls.Properties;
 using DalvoZa.Windows.Licensing;
 
 namespace DalvoZa.Windows.Controls.Licensing
