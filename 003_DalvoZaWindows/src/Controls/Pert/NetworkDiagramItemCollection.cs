@@ -67,7 +67,7 @@ namespace DalvoZa.Windows.Controls.Pert
 				// Links from successors back to the removed item are dropped first, so no
 				// remaining item keeps a predecessor that is no longer in the collection.
 				if (managedSuccessorItems.ContainsKey(item))
-					foreach (NetworkDiagramItem successorItem in managedSuccessorItems[item])
+					foreach (NetworkDiagramItem successorItem in managedSuccessorItems[item].ToList())
 					{
 						if (successorItem.Predecessors != null)
 						{
@@ -113,8 +113,8 @@ namespace DalvoZa.Windows.Controls.Pert
 			var item = sender as NetworkDiagramItem;
 			if (item == null)
 				return;
-			// Successor entries are rebuilt from the item's current links; removal uses the same
-			// links, so stale entries survive if Predecessors was changed before this event.
+			// The item is removed from every successor list, then added again from its current
+			// links.
 			UpdateManagedSuccessorItems(item);
 			ResetPositionedItems();
 		}
@@ -139,15 +139,10 @@ namespace DalvoZa.Windows.Controls.Pert
 
 		private void RemoveManagedSuccessorItems(NetworkDiagramItem item)
 		{
-			if (item.Predecessors == null)
-				return;
-			foreach (NetworkPredecessorItem predecessorItem in item.Predecessors)
-			{
-				NetworkDiagramItem successorItem = predecessorItem.Item;
-				if (successorItem != null)
-					if (managedSuccessorItems.ContainsKey(successorItem))
-						managedSuccessorItems[successorItem].Remove(item);
-			}
+			// Every list is searched, since the links the item was listed by may already be gone
+			// from its Predecessors.
+			foreach (List<NetworkDiagramItem> successorItems in managedSuccessorItems.Values)
+				successorItems.RemoveAll(successorItem => successorItem == item);
 		}
 
 		private void UpdateManagedSuccessorItems(NetworkDiagramItem item)

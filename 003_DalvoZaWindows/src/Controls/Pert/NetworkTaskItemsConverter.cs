@@ -396,7 +396,7 @@ namespace DalvoZa.Windows.Controls.Pert
                             this.isDuringInternalSourceUpdate = false;
                             return; // Predecessors list is null so no items are expected to be here.
                         }
-                        foreach (PredecessorItem predecessorItem in e.OldItems)
+                        foreach (NetworkPredecessorItem predecessorItem in e.OldItems)
                             predecessorItem.PropertyChanged -= PredecessorItem_PropertyChanged;
                         RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
                     }
@@ -433,7 +433,7 @@ namespace DalvoZa.Windows.Controls.Pert
                             SetValue<IEnumerable>(ganttChartItemDataContext, this.predecessorsMember, dataContext);
                         }
                         InsertCustomPredecessorItems(dataContext, e.NewStartingIndex, e.NewItems);
-                        foreach (PredecessorItem predecessorItem in e.NewItems)
+                        foreach (NetworkPredecessorItem predecessorItem in e.NewItems)
                             predecessorItem.PropertyChanged += PredecessorItem_PropertyChanged;
                     }
                     this.isDuringInternalSourceUpdate = false;

@@ -69,7 +69,7 @@ namespace DalvoZa.Windows.Controls.Pert
                 // Links from successors to the removed item are cut, so that none keeps a
                 // PredecessorItem pointing outside the collection.
                 if (managedSuccessorItems.ContainsKey(item))
-                    foreach (var successorItem in managedSuccessorItems[item])
+                    foreach (var successorItem in managedSuccessorItems[item].ToList())
                     {
                         if (successorItem.Predecessors != null)
                         {
@@ -114,9 +114,8 @@ namespace DalvoZa.Windows.Controls.Pert
             var item = sender as PertChartItem;
             if (item == null)
                 return;
-            // The item is removed from the successor lists built from its old predecessor list,
-            // then added again from the new one. Stale entries remain if Predecessors was replaced
-            // before this event fired.
+            // The item is removed from every successor list, then added again from its current
+            // predecessor list.
             UpdateManagedSuccessorItems(item);
             ResetPositionedItems();
         }
@@ -140,15 +139,10 @@ namespace DalvoZa.Windows.Controls.Pert
 
         private void RemoveManagedSuccessorItems(PertChartItem item)
         {
-            if (item.Predecessors == null)
-                return;
-            foreach (var pi in item.Predecessors)
-            {
-                var predecessorItem = pi.Item;
-                if (predecessorItem != null)
-                    if (managedSuccessorItems.ContainsKey(predecessorItem))
-                        managedSuccessorItems[predecessorItem].Remove(item);
-            }
+            // Every list is searched, since the links the item was listed by may already be gone
+            // from its Predecessors.
+            foreach (var successorItems in managedSuccessorItems.Values)
+                successorItems.RemoveAll(successorItem => successorItem == item);
         }
 
         private void UpdateManagedSuccessorItems(PertChartItem item)

@@ -345,7 +345,10 @@ namespace DalvoZa.Windows.Controls.Pert
 						if (e.OldItems != null)
 						{
 							if (dataContext == null)
+							{
+								isDuringInternalSourceUpdate = false;
 								return;
+							}
 							foreach (PredecessorItem item in e.OldItems)
 								item.PropertyChanged -= PredecessorItem_PropertyChanged;
 							RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
@@ -360,15 +363,24 @@ namespace DalvoZa.Windows.Controls.Pert
 							if (dataContext == null)
 							{
 								if (string.IsNullOrEmpty(PredecessorsMember))
+								{
+									isDuringInternalSourceUpdate = false;
 									return;
+								}
 								var itemType = ganttChartItemDataContext.GetType();
 								var itemProperty = itemType.GetProperty(PredecessorsMember, BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty);
 								if (itemProperty == null)
+								{
+									isDuringInternalSourceUpdate = false;
 									return;
+								}
 								var predecessorItemType = itemProperty.PropertyType;
 								dataContext = Activator.CreateInstance(predecessorItemType) as IList;
 								if (dataContext == null)
+								{
+									isDuringInternalSourceUpdate = false;
 									return;
+								}
 								SetValue(ganttChartItemDataContext, PredecessorsMember, dataContext);
 							}
 							InsertCustomPredecessorItems(dataContext, e.NewStartingIndex, e.NewItems);
