@@ -292,12 +292,88 @@ namespace DalvoZa.Windows.Controls
             public event EventHandler<PredecessorItemLoadingEventArgs> PredecessorItemLoading { add { kx += value; } remove { kx -= value; } }
             public event EventHandler<AssignableResourceInfoLoadingEventArgs> AssignableResourceInfoLoading { add { ky += value; } remove { ky -= value; } }
 
+            private EventHandler<ElementLoadingEventArgs> ku;
+            private EventHandler<GanttChartItemLoadingEventArgs> kv;
+            private EventHandler<AssignmentInfoLoadingEventArgs> kw;
+            private EventHandler<PredecessorItemLoadingEventArgs> kx;
+            private EventHandler<AssignableResourceInfoLoadingEventArgs> ky;
+
             public void Save(Stream projectXmlStream)
             {
                 var projectXml = GetXml();
                 // Disposing the writer also closes the caller's stream.
                 using (var writer = new StreamWriter(projectXmlStream))
                     writer.Write(projectXml);
+            }
+
+            /// <summary>
+            /// Provides the element being loaded to a loading handler.
+            /// </summary>
+            public class ElementLoadingEventArgs : EventArgs
+            {
+                /// <summary>
+                /// Gets or sets the Project XML element that is being loaded.
+                /// </summary>
+                public XElement SourceElement { get; set; }
+            }
+
+            /// <summary>
+            /// Provides the element of a task and the item loaded from it, which the handler may change or replace.
+            /// </summary>
+            public class GanttChartItemLoadingEventArgs : ElementLoadingEventArgs
+            {
+                /// <summary>
+                /// Gets or sets the item that is added to the loaded items.
+                /// </summary>
+                public GanttChartItem GanttChartItem { get; set; }
+            }
+
+            /// <summary>
+            /// Provides the element of an assignment, its task item, and the resource and allocation units loaded from it, which the handler may change.
+            /// </summary>
+            public class AssignmentInfoLoadingEventArgs : ElementLoadingEventArgs
+            {
+                /// <summary>
+                /// Gets or sets the item that the resource is assigned to.
+                /// </summary>
+                public GanttChartItem GanttChartItem { get; set; }
+
+                /// <summary>
+                /// Gets or sets the name of the assigned resource.
+                /// </summary>
+                public string Resource { get; set; }
+
+                /// <summary>
+                /// Gets or sets the allocation units of the assignment (1 for full time).
+                /// </summary>
+                public double AllocationUnits { get; set; }
+            }
+
+            /// <summary>
+            /// Provides the element of a dependency link, the dependent item and the predecessor item loaded from it, which the handler may change or replace.
+            /// </summary>
+            public class PredecessorItemLoadingEventArgs : ElementLoadingEventArgs
+            {
+                /// <summary>
+                /// Gets or sets the item that the predecessor is added to.
+                /// </summary>
+                public GanttChartItem GanttChartItem { get; set; }
+
+                /// <summary>
+                /// Gets or sets the predecessor that is added to the item.
+                /// </summary>
+                public PredecessorItem PredecessorItem { get; set; }
+            }
+
+            /// <summary>
+            /// Provides the element of a resource and the assignable resource name loaded from it, which the handler may change.
+            /// </summary>
+            public class AssignableResourceInfoLoadingEventArgs : ElementLoadingEventArgs
+            {
+                /// <summary>
+                /// Gets or sets the name under which the resource is made assignable.
+                /// </summary>
+                public string Resource { get; set; }
             }
         }
 
