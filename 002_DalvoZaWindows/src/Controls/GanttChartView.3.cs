@@ -100,7 +100,7 @@ namespace DalvoZa.Windows.Controls
                     // Only the first visible item on each display row counts, at
                     // ActualDisplayLineCount rows of ItemHeight each. Rows with no visible item
                     // add nothing, unlike the Gantt branch above, which falls back to ItemHeight.
-                    var item_ = displayedItems_.FirstOrDefault(it => it.DisplayRowIndex == i);
+                    var item_ = displayedItems_.FirstOrDefault(it => it.ActualDisplayRowIndex == i);
                     if (item_ != null)
                         scheduleComputedHeight_ += item_.ActualDisplayLineCount * ItemHeight;
                 }

@@ -421,7 +421,7 @@ namespace DalvoZa.Windows.Controls
             {
                 // Each resource becomes one row, with the resource name as both tag and content. A
                 // resource with no assignments still gets an empty row.
-                var scheduleChartItem = new ScheduleChartItem { Tag = resource, Content = resource };
+                var scheduleChartItem = new ScheduleChartItem { Tag = resource, Content = resource, Schedule = ResourceSchedules != null && ResourceSchedules.ContainsKey(resource) ? ResourceSchedules[resource] : null };
                 var assignments = GetAssignments(resource).ToList();
                 foreach (var assignment in assignments)
                 {

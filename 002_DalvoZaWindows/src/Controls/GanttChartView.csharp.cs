@@ -440,10 +440,24 @@ namespace DalvoZa.Windows.Controls
         }
         #endregion
 
+        /// <summary>
+        /// The nonworking intervals, followed by the provider's intervals of the date of dateTime
+        /// (working breaks included) placed on that date.
+        /// </summary>
         private IEnumerable<TimeInterval> GetNonworkingDayIntervals(DateTime dateTime, Schedule schedule)
         {
-            foreach (TimeInterval interval in schedule != null ? schedule.NonworkingDays : NonworkingDays)
-                yield return interval;
+            var nonworkingIntervals = schedule != null ? schedule.NonworkingIntervals : NonworkingIntervals;
+            if (nonworkingIntervals != null)
+                foreach (TimeInterval interval in nonworkingIntervals)
+                    yield return interval;
+            var nonworkingDayIntervalProvider = schedule != null ? schedule.NonworkingDayIntervalProvider : NonworkingDayIntervalProvider;
+            if (nonworkingDayIntervalProvider == null)
+                yield break;
+            var date = dateTime.Date;
+            var dayIntervals = nonworkingDayIntervalProvider(date);
+            if (dayIntervals != null)
+                foreach (var dayInterval in dayIntervals)
+                    yield return new TimeInterval(date.Add(dayInterval.Start), date.Add(dayInterval.Finish));
         }
 
         public DateTime GetNextWorkingTime(DateTime dateTime)
