@@ -112,6 +112,7 @@ namespace DalvoZa.Windows.Controls
             // InvalidCastException.
             foreach (GanttChartItem item in items)
             {
+                AttachManagedItem(item);
                 item.HierarchyChanged += Item_HierarchyChanged;
                 item.ExpansionChanged += Item_ExpansionChanged;
                 item.ActualDisplayRowIndexChanged += Item_ActualDisplayRowIndexChanged;
@@ -155,6 +156,7 @@ namespace DalvoZa.Windows.Controls
         {
             foreach (GanttChartItem item in items)
             {
+                DetachManagedItem(item);
                 if (AreIndividualItemHeightsApplied)
                     item.VisibilityChanged -= Item_VisibilityChanged;
                 item.ActualDisplayRowIndexChanged -= Item_ActualDisplayRowIndexChanged;
@@ -171,6 +173,7 @@ namespace DalvoZa.Windows.Controls
             // Unsubscribe from old source notifications/changes.
             foreach (GanttChartItem item in managedItems)
             {
+                DetachManagedItem(item);
                 if (AreIndividualItemHeightsApplied)
                     item.VisibilityChanged -= Item_VisibilityChanged;
                 item.ActualDisplayRowIndexChanged -= Item_ActualDisplayRowIndexChanged;

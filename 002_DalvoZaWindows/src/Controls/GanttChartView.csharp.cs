@@ -235,13 +235,17 @@ namespace DalvoZa.Windows.Controls
 
         /// <summary>
         /// Edits replayed on the data grid's own Items are not recorded again through the grid.
-        /// AllowPushUndoOperations is only cleared here and is not restored in this class.
+        /// AllowPushUndoOperations is cleared here and set back once the replay's notifications,
+        /// like isDuringUndoRedoOperation, have been handled at Background priority.
         /// </summary>
         private void PrepareForCollectionUndo(IList collection)
         {
             var dataGrid = MainGanttChartView as GanttChartDataGrid;
             if (dataGrid != null && collection == dataGrid.Items)
+            {
                 AllowPushUndoOperations = false;
+                Dispatcher.BeginInvoke(new Action(() => AllowPushUndoOperations = true), System.Windows.Threading.DispatcherPriority.Background);
+            }
         }
 
         private void OnUndoQueueChanged()
