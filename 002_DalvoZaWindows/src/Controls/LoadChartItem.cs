@@ -15,7 +15,7 @@ namespace DalvoZa.Windows.Controls
     public class LoadChartItem : ScheduleChartItem, ILoadChartItem
     {
         /// <summary>Identifies the GanttChartItems dependency property.</summary>
-        public static readonly DependencyProperty GanttChartItemsProperty = DependencyProperty.Register("GanttChartItems", typeof(ObservableCollection<AllocationItem>), typeof(LoadChartItem), new PropertyMetadata(null, OnGanttChartItemsChanged));
+        public static new readonly DependencyProperty GanttChartItemsProperty = DependencyProperty.Register("GanttChartItems", typeof(ObservableCollection<AllocationItem>), typeof(LoadChartItem), new PropertyMetadata(null, OnGanttChartItemsChanged));
 
         /// <summary>Gets the load chart view that hosts this item.</summary>
         public ILoadChartView LoadChartView { get; internal set; }
@@ -28,7 +28,7 @@ namespace DalvoZa.Windows.Controls
             this.GanttChartItems = new ObservableCollection<AllocationItem>();
         }
 
-        public ObservableCollection<AllocationItem> GanttChartItems
+        public new ObservableCollection<AllocationItem> GanttChartItems
         {
             get { return (ObservableCollection<AllocationItem>)GetValue(GanttChartItemsProperty); }
             set { SetValue(GanttChartItemsProperty, value); }
@@ -51,7 +51,7 @@ namespace DalvoZa.Windows.Controls
             item.OnGanttChartItemsChanged();
         }
 
-        protected virtual void OnGanttChartItemsChanged()
+        protected new virtual void OnGanttChartItemsChanged()
         {
             // Detach from the previous collection first, or its later changes would still be
             // mirrored after it is replaced.
@@ -77,7 +77,7 @@ namespace DalvoZa.Windows.Controls
             }
         }
 
-        public event EventHandler GanttChartItemsChanged;
+        public new event EventHandler GanttChartItemsChanged;
 
         private void ManagedGanttChartItems_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {

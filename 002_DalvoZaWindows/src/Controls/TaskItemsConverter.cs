@@ -865,6 +865,8 @@ namespace DalvoZa.Windows.Controls
             if (cachedReferencedPredecessorConversions.ContainsKey(ganttChartItemDataContext))
             {
                 var propertySourceNotificationList = cachedReferencedPredecessorConversions[ganttChartItemDataContext];
+                foreach (var customPredecessorItem in (IEnumerable)propertySourceNotificationList)
+                    FinalizeSourcePredecessorItemChangeHandling(customPredecessorItem);
                 propertySourceNotificationList.CollectionChanged -= SourcePredecessorCollection_CollectionChanged;
                 cachedReferencedPredecessorConversions.Remove(ganttChartItemDataContext);
                 cachedPredecessorsReferredItemCollections.Remove(propertySourceNotificationList);
@@ -896,6 +898,12 @@ namespace DalvoZa.Windows.Controls
             cachedPredecessorsReferredItemCollections.Add(propertySourceNotificationList, items);
             cachedReferencedPredecessorConversions.Add(ganttChartItemDataContext, propertySourceNotificationList);
             propertySourceNotificationList.CollectionChanged += SourcePredecessorCollection_CollectionChanged;
+            // The links already in the list are subscribed too, paired with the chart links by
+            // position, as the links added later are.
+            var targetEnumerator = item.Predecessors.GetEnumerator();
+            foreach (var customPredecessorItem in propertyValue)
+                if (targetEnumerator.MoveNext())
+                    InitializeSourcePredecessorItemChangeHandling(customPredecessorItem, targetEnumerator.Current, items);
         }
 
         private void SourcePredecessorCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
