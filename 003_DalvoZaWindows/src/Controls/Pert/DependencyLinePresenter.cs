@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 
 namespace DalvoZa.Windows.Controls.Pert
@@ -8,6 +9,11 @@ namespace DalvoZa.Windows.Controls.Pert
 	/// </summary>
 	public class DependencyLinePresenter : Control
 	{
+		static DependencyLinePresenter()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(DependencyLinePresenter), new FrameworkPropertyMetadata(typeof(DependencyLinePresenter)));
+		}
+
 		public DependencyLinePresenter()
 		{
 		}

@@ -19,6 +19,11 @@ namespace DalvoZa.Windows.Controls.Pert
         private static TimeSpan AutoScrollTimeInterval = TimeSpan.FromSeconds(0.2);
         private DateTime lastInternalScrollOperationTime;
 
+        static DragTaskEventThumb()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(DragTaskEventThumb), new FrameworkPropertyMetadata(typeof(DragTaskEventThumb)));
+        }
+
         /// <summary>
         /// Obtains the root visual part created from the style template resource.
         /// </summary>

@@ -186,8 +186,8 @@ namespace DalvoZa.Windows.Controls.Pert
 		}
 
 		/// <summary>
-		/// Converts a source value (any object provided as <see cref="FrameworkElement.DataContext"/> for the <see cref="PertChart"/> control instance to which this converter was associated)
-		/// into an <see cref="PertChart.TaskEventItems"/> collection.
+		/// Converts a source value (any object provided as <see cref="FrameworkElement.DataContext"/> for the <see cref="PertChartView"/> control instance to which this converter was associated)
+		/// into an <see cref="PertChartView.Items"/> collection.
 		/// </summary>
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{

@@ -8,6 +8,11 @@ namespace DalvoZa.Windows.Controls.Pert
 	/// </summary>
 	public class TaskEventPresenter : Control
 	{
+		static TaskEventPresenter()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(TaskEventPresenter), new FrameworkPropertyMetadata(typeof(TaskEventPresenter)));
+		}
+
 		/// <summary>
 		/// Initializes a TaskEventPresenter instance.
 		/// </summary>
