@@ -82,5 +82,27 @@ namespace DalvoZa.Tests
             Assert.False(paths.IsCritical("start", TimeSpan.FromDays(1), "e2"));
             Assert.False(paths.IsCritical("e3", TimeSpan.Zero, "finish"));
         }
+
+        [Fact]
+        public void ScheduleComputesEarlyAndLateDatesAndSlack()
+        {
+            var t0 = new DateTime(2026, 3, 2);
+            var a = new Task { Name = "A", Start = t0, Effort = TimeSpan.FromDays(2) };
+            var b = new Task { Name = "B", Start = t0, Effort = TimeSpan.FromDays(1) };
+            var c = new Task { Name = "C", Start = t0, Effort = TimeSpan.FromDays(1), Predecessors = { a, b } };
+            var activities = ActivityNetwork.Select(Read(a, b, c), int.MaxValue);
+
+            DateTime start, finish;
+            ActivityNetwork.Schedule(activities, t => t, t => t, (s, e) => s + e, (s, f) => f - s, out start, out finish);
+
+            Assert.Equal(t0, start);
+            Assert.Equal(t0.AddDays(3), finish);
+            Assert.Equal(TimeSpan.Zero, activities[0].Slack);
+            Assert.Equal(TimeSpan.FromDays(1), activities[1].Slack);
+            Assert.Equal(t0.AddDays(1), activities[1].LateStart);
+            Assert.Equal(t0.AddDays(2), activities[1].LateFinish);
+            Assert.Equal(t0.AddDays(2), activities[2].EarlyStart);
+            Assert.Equal(t0.AddDays(3), activities[2].LateFinish);
+        }
     }
 }

@@ -5,8 +5,9 @@ using System.Linq;
 namespace DalvoZa.Windows.Controls.Pert
 {
     /// <summary>
-    /// A project activity read from the activity items given to <see cref="PertChartView.GetPertChartItems"/> and
-    /// <see cref="PertChartView.GetPertCriticalItems"/>. It needs no WPF type, so the algorithms below run anywhere.
+    /// A project activity read from the activity items given to <see cref="PertChartView.GetPertChartItems"/>,
+    /// <see cref="PertChartView.GetPertCriticalItems"/> and <see cref="NetworkDiagramView.GetNetworkDiagramItems"/>, with the dates that
+    /// <see cref="ActivityNetwork.Schedule"/> computes. It needs no WPF type, so the algorithms below run anywhere.
     /// </summary>
     internal class Activity
     {
@@ -17,6 +18,8 @@ namespace DalvoZa.Windows.Controls.Pert
         public DateTime Start { get; set; }
         public DateTime Finish { get; set; }
         public TimeSpan Effort { get; set; }
+        public bool IsMilestone { get; set; }
+        public string AssignmentsContent { get; set; }
 
         /// <summary>Gets or sets the parent activity, when it is among the activities read.</summary>
         public Activity Parent { get; set; }
@@ -29,10 +32,16 @@ namespace DalvoZa.Windows.Controls.Pert
         /// in the list that Select returns.
         /// </summary>
         public List<Activity> Predecessors { get; } = new List<Activity>();
+
+        public DateTime EarlyStart { get; set; }
+        public DateTime EarlyFinish { get; set; }
+        public DateTime LateStart { get; set; }
+        public DateTime LateFinish { get; set; }
+        public TimeSpan Slack { get; set; }
     }
 
     /// <summary>
-    /// Turns project activities into the network that the PERT chart shows.
+    /// Turns project activities into the network that the PERT chart and the network diagram show, and schedules it.
     /// </summary>
     internal static class ActivityNetwork
     {
@@ -140,6 +149,46 @@ namespace DalvoZa.Windows.Controls.Pert
             foreach (var predecessor in getPredecessors(node))
                 Visit(predecessor, getPredecessors, visitedNodes, order);
             order.Add(node);
+        }
+
+        /// <summary>
+        /// Computes the early and late dates and the slack of the activities, ordered as <see cref="Select"/> returns them, in working time:
+        /// a forward pass starts each activity at the next working time after its own start and its predecessors' early finishes, and a
+        /// backward pass finishes each one at the previous working time before its successors' late starts, or at the project finish.
+        /// </summary>
+        /// <param name="start">The project start: the next working time after the earliest activity start (today when there is no activity).</param>
+        /// <param name="finish">The project finish: the latest early finish.</param>
+        internal static void Schedule(IList<Activity> activities, Func<DateTime, DateTime> nextWorkingTime, Func<DateTime, DateTime> previousWorkingTime, Func<DateTime, TimeSpan, DateTime> getFinish, Func<DateTime, DateTime, TimeSpan> getEffort, out DateTime start, out DateTime finish)
+        {
+            start = activities.Count > 0 ? nextWorkingTime(activities.Min(a => a.Start)) : DateTime.Today;
+            finish = start;
+            foreach (var activity in activities)
+            {
+                var earlyStart = activity.Start;
+                foreach (var predecessor in activity.Predecessors)
+                    if (predecessor.EarlyFinish > earlyStart)
+                        earlyStart = predecessor.EarlyFinish;
+                activity.EarlyStart = nextWorkingTime(earlyStart);
+                activity.EarlyFinish = getFinish(activity.EarlyStart, activity.Effort);
+                if (activity.EarlyFinish > finish)
+                    finish = activity.EarlyFinish;
+            }
+            var successors = activities.SelectMany(a => a.Predecessors, (a, p) => new { Predecessor = p, Successor = a }).ToLookup(l => l.Predecessor, l => l.Successor);
+            for (var index = activities.Count; index-- > 0; )
+            {
+                var activity = activities[index];
+                var lateFinish = finish;
+                foreach (var successor in successors[activity])
+                {
+                    var successorFinish = previousWorkingTime(successor.LateStart);
+                    if (successorFinish < lateFinish)
+                        lateFinish = successorFinish;
+                }
+                activity.LateFinish = lateFinish;
+                activity.Slack = getEffort(activity.EarlyFinish, lateFinish);
+                // The late start is the early start moved on by the slack, in working time.
+                activity.LateStart = nextWorkingTime(getFinish(activity.EarlyStart, activity.Slack));
+            }
         }
     }
 

@@ -11,7 +11,7 @@ namespace DalvoZa.Windows.Controls.Pert
     using System.Windows.Threading;
 
     /// <summary>
-    /// Does for <see cref="PertChartView"/> and the network diagram view what they do alike: keeps the managed items in step with
+    /// Does for <see cref="PertChartView"/> and <see cref="NetworkDiagramView"/> what they do alike: keeps the managed items in step with
     /// the view's Items, presents them in the template (in background when asynchronous presentation is enabled), sizes the chart content,
     /// scrolls, exports and prints it.
     /// </summary>

@@ -19,6 +19,11 @@ namespace DalvoZa.Windows.Controls.Pert
         private static TimeSpan AutoScrollTimeInterval = TimeSpan.FromSeconds(0.2);
         private DateTime lastInternalScrollOperationTime;
 
+        static DragNetworkTaskThumb()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(DragNetworkTaskThumb), new FrameworkPropertyMetadata(typeof(DragNetworkTaskThumb)));
+        }
+
         /// <summary>
         /// Obtains the root visual part created from the style template resource.
         /// </summary>
