@@ -95,12 +95,21 @@ namespace DalvoZa.Windows.Controls
         public object ScheduleChartTag { get; set; }
 
         /// <summary>
-        /// Parent, children and descendants come from the managing collection; while the item is
-        /// not managed there are none.
+        /// Parent and children come from the managing collection; while the item is not managed
+        /// there are none. Descendants are the items after this one, in the managing collection or
+        /// else in the view's, while they are indented more: for an item outside the list, such as
+        /// a project root of indentation -1, that is every item of the view.
         /// </summary>
         public GanttChartItem Parent { get { return Collection != null ? Collection.GetParent(this) : null; } }
         public IEnumerable<GanttChartItem> Children { get { return Collection != null ? Collection.GetChildren(this) : Enumerable.Empty<GanttChartItem>(); } }
-        public IEnumerable<GanttChartItem> Descendants { get { return Collection != null ? Collection.GetAllChildren(this) : Enumerable.Empty<GanttChartItem>(); } }
+        public IEnumerable<GanttChartItem> Descendants
+        {
+            get
+            {
+                var items = Collection ?? (ganttChartView != null ? ganttChartView.ManagedItems : null);
+                return items != null ? items.Skip(items.IndexOf(this) + 1).TakeWhile(i => i.Indentation > Indentation) : Enumerable.Empty<GanttChartItem>();
+            }
+        }
         public override IEnumerable<DataTreeGridItem> AllParents { get { return Collection != null ? Collection.GetAllParents(this).Cast<DataTreeGridItem>() : Enumerable.Empty<DataTreeGridItem>(); } }
         public override IEnumerable<DataTreeGridItem> AllChildren { get { return Descendants.Cast<DataTreeGridItem>(); } }
 
@@ -125,7 +134,6 @@ namespace DalvoZa.Windows.Controls
             if (HasChildren == hasChildren)
                 return;
             HasChildren = hasChildren;
-            OnPropertyChanged("HasChildren");
         }
 
         /// <summary>
@@ -175,6 +183,10 @@ namespace DalvoZa.Windows.Controls
                 return;
             item.OnPropertyChanged("Start");
             item.OnManagedDependencyPropertyChanged(e);
+            // A start set while the view enforces dependency constraints is a push, not a choice.
+            var view = item.GetChartView();
+            if (view == null || view.itemsDuringEnforcingTaskDepencencyConstraints == null || view.itemsDuringEnforcingTaskDepencencyConstraints.Count == 0)
+                item.preferredStart = (DateTime)e.NewValue;
             // The finish and the completed finish are bounded by the start.
             item.CoerceValue(FinishProperty);
             item.CoerceValue(CompletedFinishProperty);
@@ -297,11 +309,20 @@ namespace DalvoZa.Windows.Controls
             }
         }
         public bool HasStarted { get { return CompletedFinish > Start; } }
+        private DateTime? preferredStart;
         /// <summary>
         /// The start that dependency constraints pull the task back to before pushing it after its
-        /// predecessors: its minimum start if set, otherwise its current start.
+        /// predecessors: the start last set outside a constraint enforcement, never before its
+        /// minimum start.
         /// </summary>
-        public DateTime PreferredStart { get { return MinStart != null ? MinStart.Value : Start; } }
+        public DateTime PreferredStart
+        {
+            get
+            {
+                var start = preferredStart ?? Start;
+                return MinStart != null && MinStart.Value > start ? MinStart.Value : start;
+            }
+        }
 
         /// <summary>
         /// Moves the task to start at the specified time, keeping its effort and completed effort.
@@ -751,24 +772,7 @@ namespace DalvoZa.Windows.Controls
 
         public double ItemHeight { get { return (double)GetValue(ItemHeightProperty); } set { SetValue(ItemHeightProperty, value); } }
         public static readonly DependencyProperty ItemHeightProperty = DependencyProperty.Register("ItemHeight", typeof(double), typeof(GanttChartItem),
-            new PropertyMetadata(double.NaN, OnItemHeightChanged));
-        private static void OnItemHeightChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var item = d as GanttChartItem;
-            if (item == null)
-                return;
-            item.OnPropertyChanged("ItemHeight");
-            var gcv = item.GetChartView();
-            // Row tops only depend on individual heights when the view applies them.
-            if (gcv == null || !gcv.AreIndividualItemHeightsApplied)
-                return;
-            gcv.UpdateComputedHeight();
-            // Only rows after this one move.
-            gcv.UpdateComputedItemTops(item.ActualDisplayRowIndex + 1);
-            gcv.UpdateVirtualizationVisibility();
-            gcv.OnItemNonworkingHighlightsSourceChanged();
-            gcv.OnItemAdornersSourceChanged(false);
-        }
+            new PropertyMetadata(double.NaN, OnSettingChanged));
 
         public Brush ItemBackground { get { return (Brush)GetValue(ItemBackgroundProperty); } set { SetValue(ItemBackgroundProperty, value); } }
         public static readonly DependencyProperty ItemBackgroundProperty = DependencyProperty.Register("ItemBackground", typeof(Brush), typeof(GanttChartItem),
@@ -1077,13 +1081,14 @@ namespace DalvoZa.Windows.Controls
         }
 
         /// <summary>
-        /// The view may be a Gantt chart or a data grid wrapping one. Without either, or with undo
-        /// off, nothing is recorded.
+        /// The view may be a Gantt chart or a data grid wrapping one. Without either, with undo
+        /// off, or for an item outside the managed list (such as the root built to save a
+        /// project), nothing is recorded.
         /// </summary>
         protected internal void AddPropertyChangeToUndoQueue(DependencyProperty property, object oldValue, object newValue)
         {
             var view = GetChartView();
-            if (view == null || !view.IsUndoEnabled)
+            if (view == null || !view.IsUndoEnabled || Collection == null)
                 return;
             view.PushUndoOperation(new DalvoZa.Windows.Controls.GanttChartView.ItemPropertyChange { Item = this, Property = property, OldValue = oldValue, NewValue = newValue });
         }

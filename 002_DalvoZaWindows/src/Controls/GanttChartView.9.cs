@@ -10,7 +10,6 @@ using DalvoZa.Windows.Controls.Pert;
 namespace DalvoZa.Windows.Controls
 {
     /// <summary>Represents a control, typically displayed as a Gantt chart view, that displays Gantt chart items, managed by a non-virtualizing panel.</summary>
-    [LicenseProvider(typeof(DalvoZa.ComponentModel.KeyLicFileLicenseProvider))]
     public partial class GanttChartView : ItemsControl, IGanttChartView
     {
         /// <summary>

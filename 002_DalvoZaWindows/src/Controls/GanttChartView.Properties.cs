@@ -198,7 +198,8 @@ namespace DalvoZa.Windows.Controls
         private List<Change> redoableOperations;
         private int undoUnitCount;
 
-        private Stack<GanttChartItem> itemsDuringEnforcingTaskDepencencyConstraints;
+        // Internal: an item's start set while this is not empty is a constraint push, which does not change its preferred start.
+        internal Stack<GanttChartItem> itemsDuringEnforcingTaskDepencencyConstraints;
 
         private bool isScheduleCachingEnabled;
         private Dictionary<DateTime, DateTime> getNextWorkingTimeCache;

@@ -491,14 +491,15 @@ namespace DalvoZa.Windows.Controls
         }
 
         /// <summary>
-        /// The delayed height refresh: height, item tops, realized items and adorners, in the
-        /// order used when a row height changes.
+        /// The delayed height refresh: height, item tops, realized items, highlights and adorners,
+        /// in the order used when a row height changes.
         /// </summary>
         private void RefreshHeightInternal()
         {
             UpdateComputedHeight();
             UpdateComputedItemTops();
             UpdateVirtualizationVisibility();
+            OnItemNonworkingHighlightsSourceChanged();
             OnItemAdornersSourceChanged();
         }
 

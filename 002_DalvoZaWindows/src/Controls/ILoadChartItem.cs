@@ -10,6 +10,6 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Gets the allocation items assigned to this load chart item.
         /// </summary>
-        IEnumerable<IAllocationItem> GanttChartItems { get; }
+        new IEnumerable<IAllocationItem> GanttChartItems { get; }
     }
 }

@@ -11,12 +11,12 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Gets or sets the items that are managed by this load chart view.
         /// </summary>
-        ObservableCollection<LoadChartItem> Items { get; set; }
+        new ObservableCollection<LoadChartItem> Items { get; set; }
 
         /// <summary>
         /// Gets the collection of managed items based on the current items in the collection.
         /// </summary>
-        LoadChartItemCollection ManagedItems { get; }
+        new LoadChartItemCollection ManagedItems { get; }
 
         /// <summary>
         /// Gets or sets the brush used for the fill of the normal allocation bars.

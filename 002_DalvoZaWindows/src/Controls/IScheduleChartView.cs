@@ -11,12 +11,12 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Gets or sets the items that are managed by this schedule chart view.
         /// </summary>
-        ObservableCollection<ScheduleChartItem> Items { get; set; }
+        new ObservableCollection<ScheduleChartItem> Items { get; set; }
         
         /// <summary>
         /// Gets the collection of managed items based on the current items in the collection.
         /// </summary>
-        ScheduleChartItemCollection ManagedItems { get; }
+        new ScheduleChartItemCollection ManagedItems { get; }
 
         /// <summary>
         /// Gets or sets a value indicating whether the assignments are read-only.

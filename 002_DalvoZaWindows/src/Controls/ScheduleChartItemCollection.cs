@@ -19,7 +19,7 @@ namespace DalvoZa.Windows.Controls
         /// </summary>
         /// <param name="item">The item to locate in the collection.</param>
         /// <returns>The zero-based index of item if found in the collection; otherwise, -1.</returns>
-        public int IndexOf(ScheduleChartItem item)
+        public new int IndexOf(ScheduleChartItem item)
         {
             // Relies on the Index cached on the item, so it is only correct while the add and
             // remove handlers keep Index in step; cleared items report -1.
