@@ -6,6 +6,11 @@ namespace DalvoZa.Windows.Controls
 {
 	public class DependencyLinePresenter : Control
 	{
+		static DependencyLinePresenter()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(DependencyLinePresenter), new FrameworkPropertyMetadata(typeof(DependencyLinePresenter)));
+		}
+
 		internal FrameworkElement Root { get; private set; }
 		internal ContentControl ContentControl { get; private set; }
 		internal MenuItem DeleteContextMenuItem { get; private set; }

@@ -10,6 +10,11 @@ namespace DalvoZa.Windows.Controls
     {
         private bool isTemplateApplied;
 
+        static TaskPresenter()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(TaskPresenter), new FrameworkPropertyMetadata(typeof(TaskPresenter)));
+        }
+
         /// <summary>Invoked whenever application code or internal processes (such as a rebuilding layout pass) call ApplyTemplate.</summary>
         public override void OnApplyTemplate()
         {
