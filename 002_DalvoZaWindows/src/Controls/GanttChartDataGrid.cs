@@ -9,19 +9,365 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Documents;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Resources;
+using DalvoZa.Windows.Data;
 
 namespace DalvoZa.Windows.Controls
 {
     /// <summary>
     /// Provides the visual elements and logic to display and edit the items of the specified gantt chart, similarly to the Microsoft Project application.
     /// </summary>
+    [TemplatePart(Name = "GanttChartViewContainer", Type = typeof(Decorator))]
     public partial class GanttChartDataGrid : System.Windows.Controls.DataGrid, IGanttChartView
     {
+        #region Construction and template
+        private ScrollViewer scrollViewer;
+        private Decorator ganttChartViewContainer;
+        private readonly RowHeightConverter rowHeightConverter = new RowHeightConverter();
+        private readonly BoldConverter boldConverter = new BoldConverter();
+        private readonly BooleanPrintingConverter booleanPrintingConverter = new BooleanPrintingConverter();
+
+        static GanttChartDataGrid()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(GanttChartDataGrid), new FrameworkPropertyMetadata(typeof(GanttChartDataGrid)));
+        }
+
+        /// <summary>
+        /// Initializes the grid with its embedded chart, whose items this grid manages, and with the default columns: the content indented
+        /// with an expand/collapse toggle (the content cell of DataTreeGrid), start, finish, milestone, completion and assignments. The rows
+        /// are the visible items of the chart, in the chart's order, so each row stands beside its bar.
+        /// </summary>
+        public GanttChartDataGrid()
+        {
+            // The main view is set before any item is managed, so that the items take this grid as their view.
+            GanttChartView = new GanttChartView { MainGanttChartView = this };
+            GanttChartView.SetBinding(GanttChartView.IsReadOnlyProperty, new Binding("IsReadOnly") { Source = this });
+            // Rows are added, removed and ordered only through Items, which the chart shows in the same order.
+            AutoGenerateColumns = false;
+            CanUserAddRows = false;
+            CanUserDeleteRows = false;
+            CanUserSortColumns = false;
+            SetBinding(ItemsSourceProperty, new Binding("ItemsSource") { Source = GanttChartView, Converter = new VisibilityItemsConverter() });
+            SetBinding(ColumnHeaderHeightProperty, new Binding("HeaderHeight") { Source = GanttChartView });
+            Columns.Add(new DataGridTemplateColumn
+            {
+                Header = "Task",
+                CellTemplate = (DataTemplate)FindResource(new ComponentResourceKey(typeof(DataTreeGrid), "ContentCellTemplate")),
+                CellEditingTemplate = (DataTemplate)FindResource(new ComponentResourceKey(typeof(GanttChartDataGrid), "ContentEditingTemplate")),
+                ClipboardContentBinding = new Binding("Content")
+            });
+            Columns.Add(new DataGridTextColumn { Header = "Start", Binding = new Binding("Start") { StringFormat = "g" } });
+            Columns.Add(new DataGridTextColumn { Header = "Finish", Binding = new Binding("Finish") { StringFormat = "g" } });
+            Columns.Add(new DataGridCheckBoxColumn { Header = "Milestone", Binding = new Binding("IsMilestone") });
+            Columns.Add(new DataGridTextColumn { Header = "Completed", Binding = new Binding("Completion") { Mode = BindingMode.OneWay, StringFormat = "P0" }, IsReadOnly = true });
+            Columns.Add(new DataGridTextColumn { Header = "Assignments", Binding = new Binding("AssignmentsContent") });
+            // The grid's and the chart's scroll viewers both raise ScrollChanged up to this control.
+            AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(OnScrollChanged), true);
+        }
+
+        /// <summary>
+        /// Finds the grid's scroll viewer and puts the embedded chart into the GanttChartViewContainer template part.
+        /// </summary>
+        public override void OnApplyTemplate()
+        {
+            // An element has one parent only, so the chart leaves the container of a previous template first.
+            if (ganttChartViewContainer != null)
+                ganttChartViewContainer.Child = null;
+            base.OnApplyTemplate();
+            scrollViewer = GetTemplateChild("DG_ScrollViewer") as ScrollViewer;
+            ganttChartViewContainer = GetTemplateChild("GanttChartViewContainer") as Decorator;
+            if (ganttChartViewContainer != null)
+                ganttChartViewContainer.Child = GanttChartView;
+        }
+
+        /// <summary>
+        /// Keeps the rows beside their bars: a vertical scroll of the grid scrolls the chart to the same offset, and the other way round.
+        /// The grid scrolls by pixels (see the style), as the chart does.
+        /// </summary>
+        private void OnScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (e.VerticalChange == 0 || scrollViewer == null)
+                return;
+            if (e.OriginalSource == scrollViewer)
+                GanttChartView.ScrollToVerticalOffset(e.VerticalOffset);
+            else if (e.OriginalSource == GanttChartView.ScrollViewer)
+                scrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
+        }
+
+        /// <summary>
+        /// Gives the row of an item the height of its chart row (RowHeightConverter) and makes summary rows bold (BoldConverter).
+        /// </summary>
+        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+        {
+            base.PrepareContainerForItemOverride(element, item);
+            var height = new MultiBinding { Converter = rowHeightConverter };
+            height.Bindings.Add(new Binding("AreIndividualItemHeightsApplied") { Source = GanttChartView });
+            height.Bindings.Add(new Binding("ItemHeight") { Source = item });
+            height.Bindings.Add(new Binding("ItemHeight") { Source = GanttChartView });
+            BindingOperations.SetBinding(element, HeightProperty, height);
+            BindingOperations.SetBinding(element, FontWeightProperty, new Binding("HasChildren") { Source = item, Converter = boldConverter });
+        }
+        #endregion
+
+        #region Items and chart
+        /// <summary>
+        /// Gets the Gantt chart shown beside the grid rows. It shows the same items, whose view is this grid.
+        /// </summary>
+        public GanttChartView GanttChartView { get; }
+
+        public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register("Items", typeof(ObservableCollection<GanttChartItem>), typeof(GanttChartDataGrid), new PropertyMetadata(null, OnItemsChanged));
+        /// <summary>
+        /// Gets or sets the items shown as grid rows and as chart bars; they are the Items of the embedded chart.
+        /// </summary>
+        public new ObservableCollection<GanttChartItem> Items { get { return (ObservableCollection<GanttChartItem>)GetValue(ItemsProperty); } set { SetValue(ItemsProperty, value); } }
+        private static void OnItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var dataGrid = d as GanttChartDataGrid;
+            if (dataGrid == null)
+                return;
+            dataGrid.GanttChartView.Items = dataGrid.Items;
+        }
+
+        /// <summary>
+        /// Gets the managed items of the embedded chart.
+        /// </summary>
+        public GanttChartItemCollection ManagedItems { get { return GanttChartView.ManagedItems; } }
+
+        // The members below are those of the embedded chart.
+        public DayOfWeek VisibleWeekStart { get { return GanttChartView.VisibleWeekStart; } set { GanttChartView.VisibleWeekStart = value; } }
+        public DayOfWeek VisibleWeekFinish { get { return GanttChartView.VisibleWeekFinish; } set { GanttChartView.VisibleWeekFinish = value; } }
+        public DayOfWeek WorkingWeekStart { get { return GanttChartView.WorkingWeekStart; } set { GanttChartView.WorkingWeekStart = value; } }
+        public DayOfWeek WorkingWeekFinish { get { return GanttChartView.WorkingWeekFinish; } set { GanttChartView.WorkingWeekFinish = value; } }
+        public TimeOfDay VisibleDayStart { get { return GanttChartView.VisibleDayStart; } set { GanttChartView.VisibleDayStart = value; } }
+        public TimeOfDay VisibleDayFinish { get { return GanttChartView.VisibleDayFinish; } set { GanttChartView.VisibleDayFinish = value; } }
+        public TimeOfDay WorkingDayStart { get { return GanttChartView.WorkingDayStart; } set { GanttChartView.WorkingDayStart = value; } }
+        public TimeOfDay WorkingDayFinish { get { return GanttChartView.WorkingDayFinish; } set { GanttChartView.WorkingDayFinish = value; } }
+        public double ItemHeight { get { return GanttChartView.ItemHeight; } set { GanttChartView.ItemHeight = value; } }
+        public double HeaderHeight { get { return GanttChartView.HeaderHeight; } set { GanttChartView.HeaderHeight = value; } }
+        public bool AreIndividualItemHeightsApplied { get { return GanttChartView.AreIndividualItemHeightsApplied; } set { GanttChartView.AreIndividualItemHeightsApplied = value; } }
+        public bool AreHierarchyConstraintsEnabled { get { return GanttChartView.AreHierarchyConstraintsEnabled; } set { GanttChartView.AreHierarchyConstraintsEnabled = value; } }
+        public object UnassignedScheduleChartItemContent { get { return GanttChartView.UnassignedScheduleChartItemContent; } set { GanttChartView.UnassignedScheduleChartItemContent = value; } }
+        public DataTemplate PrintingTemplate { get { return GanttChartView.PrintingTemplate; } set { GanttChartView.PrintingTemplate = value; } }
+        public TimeSpan GetEffort(DateTime start, DateTime finish) { return GanttChartView.GetEffort(start, finish); }
+        public DateTime GetFinish(DateTime start, TimeSpan effort) { return GanttChartView.GetFinish(start, effort); }
+        public DateTime GetProjectStart() { return GanttChartView.GetProjectStart(); }
+        public void SetTimelinePage(DateTime start, DateTime finish) { GanttChartView.SetTimelinePage(start, finish); }
+        public void ScrollTo(DateTime dateTime) { GanttChartView.ScrollTo(dateTime); }
+        #endregion
+
+        #region Copying
+        // The rows copied while the column headers row was copied, by item; set only during a copy operation.
+        private Dictionary<object, DataGridRowClipboardEventArgs> copiedRows;
+
+        /// <summary>
+        /// Occurs for each row copied to the clipboard. The extra values that a handler sets are copied after the row's values, and the extra
+        /// header values after the column headers.
+        /// </summary>
+        public event EventHandler<CopyingEventArguments> Copying;
+
+        /// <summary>
+        /// Raises the Copying event.
+        /// </summary>
+        protected virtual void OnCopying(CopyingEventArguments e)
+        {
+            if (Copying != null)
+                Copying(this, e);
+        }
+
+        /// <summary>
+        /// Copies a row through the Copying event. The column headers row is copied before the rows, so the rows are copied with it, and
+        /// the first extra header values that their Copying handlers set are added to it.
+        /// </summary>
+        protected override void OnCopyingRowClipboardContent(DataGridRowClipboardEventArgs args)
+        {
+            if (!args.IsColumnHeadersRow)
+            {
+                DataGridRowClipboardEventArgs copiedRow;
+                if (copiedRows != null && copiedRows.TryGetValue(args.Item, out copiedRow))
+                    args.ClipboardRowContent.AddRange(copiedRow.ClipboardRowContent);
+                else
+                    CopyRow(args);
+                return;
+            }
+            base.OnCopyingRowClipboardContent(args);
+            copiedRows = new Dictionary<object, DataGridRowClipboardEventArgs>();
+            string[] extraHeaderValues = null;
+            var rows = ((ItemsControl)this).Items;
+            foreach (var item in SelectedCells.Select(c => c.Item).Distinct().OrderBy(i => rows.IndexOf(i)))
+            {
+                var row = new DataGridRowClipboardEventArgs(item, args.StartColumnDisplayIndex, args.EndColumnDisplayIndex, false);
+                extraHeaderValues = extraHeaderValues ?? CopyRow(row).ExtraTabSeparatedHeaderValues;
+                copiedRows[item] = row;
+            }
+            if (extraHeaderValues != null)
+                foreach (var value in extraHeaderValues)
+                    args.ClipboardRowContent.Add(new DataGridClipboardCellContent(null, null, value));
+        }
+
+        /// <summary>
+        /// Fills the row's clipboard cells, raises Copying with their headers and values, and adds the extra values to the cells.
+        /// </summary>
+        private CopyingEventArguments CopyRow(DataGridRowClipboardEventArgs args)
+        {
+            base.OnCopyingRowClipboardContent(args);
+            var cells = args.ClipboardRowContent.ToArray();
+            var e = new CopyingEventArguments
+            {
+                Item = args.Item as GanttChartItem,
+                CommonTabSeparatedHeaderValues = cells.Select(c => c.Column != null ? Convert.ToString(c.Column.Header, CultureInfo.CurrentCulture) : null).ToArray(),
+                CommonTabSeparatedValues = cells.Select(c => Convert.ToString(c.Content, CultureInfo.CurrentCulture)).ToArray()
+            };
+            OnCopying(e);
+            if (e.ExtraTabSeparatedValues != null)
+                foreach (var value in e.ExtraTabSeparatedValues)
+                    args.ClipboardRowContent.Add(new DataGridClipboardCellContent(args.Item, null, value));
+            return e;
+        }
+
+        /// <summary>
+        /// Copies the selected cells; the rows copied with the column headers row are dropped afterwards.
+        /// </summary>
+        protected override void OnExecutedCopy(ExecutedRoutedEventArgs args)
+        {
+            try
+            {
+                base.OnExecutedCopy(args);
+            }
+            finally
+            {
+                copiedRows = null;
+            }
+        }
+        #endregion
+
+        #region Exporting
+        /// <summary>
+        /// Gets the number of parts of the specified size (a header band of HeaderHeight above whole rows) needed to export all rows,
+        /// which are those of the chart.
+        /// </summary>
+        public int GetExportVerticalLength(Size size)
+        {
+            return GanttChartView.GetExportVerticalLength(size);
+        }
+
+        /// <summary>
+        /// Gets the number of parts of the specified size needed to export the visible columns followed by the whole timeline of the chart.
+        /// </summary>
+        public int GetExportHorizontalLength(Size size)
+        {
+            return Math.Max(1, (int)Math.Ceiling((GetExportColumns().Sum(c => c.ActualWidth) + GanttChartView.ComputedWidth) / size.Width));
+        }
+
+        /// <summary>
+        /// Renders the part at the specified vertical and horizontal part indexes (zero-based) of the visible columns followed by the chart
+        /// as a bitmap of the specified size at the specified resolution: the column headers and scale headers on top, then the rows of that
+        /// part. The chart is drawn from its own export parts, moved right by the width of the columns.
+        /// </summary>
+        public BitmapSource GetExportBitmapSource(Size size, int vertical, int horizontal, double dpi)
+        {
+            var columns = GetExportColumns();
+            var columnsWidth = columns.Sum(c => c.ActualWidth);
+            var rowsHeight = Math.Max(1, size.Height - HeaderHeight);
+            var left = horizontal * size.Width;
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen())
+            {
+                context.DrawRectangle(Brushes.White, null, new Rect(size));
+                if (left < columnsWidth)
+                {
+                    var width = Math.Min(size.Width, columnsWidth - left);
+                    var columnsElement = CreateExportElement(columns, vertical * rowsHeight, rowsHeight);
+                    context.DrawRectangle(new VisualBrush(columnsElement) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(left, 0, width, size.Height) }, null, new Rect(0, 0, width, size.Height));
+                }
+                // Chart part n starts at columnsWidth + n * size.Width; the parts that overlap this one are drawn, cut to it.
+                context.PushClip(new RectangleGeometry(new Rect(size)));
+                var chartLength = GanttChartView.GetExportHorizontalLength(size);
+                for (var part = (int)Math.Max(0, Math.Floor((left - columnsWidth) / size.Width)); part < chartLength && columnsWidth + part * size.Width < left + size.Width; part++)
+                    context.DrawImage(GanttChartView.GetExportBitmapSource(size, vertical, part, dpi), new Rect(columnsWidth + part * size.Width - left, 0, size.Width, size.Height));
+                context.Pop();
+            }
+            var bitmap = new RenderTargetBitmap(Math.Max(1, (int)Math.Ceiling(size.Width * dpi / 96)), Math.Max(1, (int)Math.Ceiling(size.Height * dpi / 96)), dpi, dpi, PixelFormats.Pbgra32);
+            bitmap.Render(visual);
+            bitmap.Freeze();
+            return bitmap;
+        }
+
+        private DataGridColumn[] GetExportColumns()
+        {
+            return Columns.Where(c => c.Visibility == Visibility.Visible).OrderBy(c => c.DisplayIndex).ToArray();
+        }
+
+        /// <summary>
+        /// Lays out the columns for an export: the column headers on top, then the cells of the rows that lie between top and top + height
+        /// of the rows area, with the rows' heights (RowHeightConverter), summary rows bold (BoldConverter) and check marks for check box
+        /// columns (BooleanPrintingConverter).
+        /// </summary>
+        private FrameworkElement CreateExportElement(DataGridColumn[] columns, double top, double height)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var element = new Canvas { Width = columns.Sum(c => c.ActualWidth), Height = HeaderHeight + height, ClipToBounds = true };
+            double rowTop = 0, left;
+            foreach (var item in ((ItemsControl)this).Items.OfType<GanttChartItem>())
+            {
+                var rowHeight = (double)rowHeightConverter.Convert(new object[] { AreIndividualItemHeightsApplied, item.ItemHeight, ItemHeight }, typeof(double), null, culture);
+                if (rowTop + rowHeight > top && rowTop < top + height)
+                {
+                    left = 0;
+                    foreach (var column in columns)
+                    {
+                        AddExportCell(element, CreateExportCellContent(column, item, culture), left, HeaderHeight + rowTop - top, column.ActualWidth, rowHeight);
+                        left += column.ActualWidth;
+                    }
+                }
+                rowTop += rowHeight;
+            }
+            // The headers are added last, over a row that begins in the previous part.
+            left = 0;
+            foreach (var column in columns)
+            {
+                AddExportCell(element, new TextBlock { Text = Convert.ToString(column.Header, culture) }, left, 0, column.ActualWidth, HeaderHeight);
+                left += column.ActualWidth;
+            }
+            element.Measure(new Size(element.Width, element.Height));
+            element.Arrange(new Rect(0, 0, element.Width, element.Height));
+            element.UpdateLayout();
+            return element;
+        }
+
+        /// <summary>
+        /// A template column shows its cell template; another column shows its copied value as text, or a check mark for a check box column.
+        /// </summary>
+        private FrameworkElement CreateExportCellContent(DataGridColumn column, GanttChartItem item, CultureInfo culture)
+        {
+            FrameworkElement content;
+            var templateColumn = column as DataGridTemplateColumn;
+            if (templateColumn != null)
+                content = new ContentPresenter { Content = item, ContentTemplate = templateColumn.CellTemplate };
+            else
+            {
+                var value = column.OnCopyingCellClipboardContent(item);
+                content = new TextBlock { Text = column is DataGridCheckBoxColumn ? (string)booleanPrintingConverter.Convert(value, typeof(string), null, culture) : Convert.ToString(value, culture) };
+            }
+            TextElement.SetFontWeight(content, (FontWeight)boldConverter.Convert(item.HasChildren, typeof(FontWeight), null, culture));
+            return content;
+        }
+
+        private void AddExportCell(Canvas element, FrameworkElement content, double left, double top, double width, double height)
+        {
+            content.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            var cell = new Border { Width = width, Height = height, Background = Brushes.White, BorderBrush = HorizontalGridLinesBrush, BorderThickness = new Thickness(0, 0, 1, 1), Padding = new Thickness(2, 0, 2, 0), Child = content };
+            Canvas.SetLeft(cell, left);
+            Canvas.SetTop(cell, top);
+            element.Children.Add(cell);
+        }
+        #endregion
+
         #region Value converters
         private class VisibilityItemsConverter : System.Windows.Data.IValueConverter
         {
@@ -30,8 +376,13 @@ namespace DalvoZa.Windows.Controls
 
             public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture)
             {
-                // Each Convert call subscribes to the source collection's events and replaces the
-                // visible list kept in this instance. Earlier subscriptions are never removed.
+                // Each Convert call moves the subscriptions from the previous source collection to
+                // the new one and replaces the visible list kept in this instance.
+                if (items != null)
+                {
+                    items.CollectionChanged -= Items_CollectionChangedInternal;
+                    items.ItemPropertyChanged -= Items_ItemPropertyChangedInternal;
+                }
                 items = value as GanttChartItemCollection;
                 if (items == null)
                     return null;
