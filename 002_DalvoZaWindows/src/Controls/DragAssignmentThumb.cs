@@ -17,6 +17,11 @@ namespace DalvoZa.Windows.Controls
 	/// </summary>
 	public class DragAssignmentThumb : Control
 	{
+		static DragAssignmentThumb()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(DragAssignmentThumb), new FrameworkPropertyMetadata(typeof(DragAssignmentThumb)));
+		}
+
 		/// <summary>
 		/// Bubbles, so a chart or window above the handle can veto a reassignment by setting
 		/// Cancel.

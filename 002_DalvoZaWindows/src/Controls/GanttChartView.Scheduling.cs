@@ -494,7 +494,7 @@ namespace DalvoZa.Windows.Controls
         /// The delayed height refresh: height, item tops, realized items and adorners, in the
         /// order used when a row height changes.
         /// </summary>
-        private void RefreshHeightInternal()
+        internal void RefreshHeightInternal()
         {
             UpdateComputedHeight();
             UpdateComputedItemTops();
@@ -507,7 +507,7 @@ namespace DalvoZa.Windows.Controls
         /// view serves a schedule chart, else managed items) when individual heights are applied,
         /// with NaN and empty rows counting as ItemHeight.
         /// </summary>
-        private double[] GetDisplayRowHeights()
+        internal double[] GetDisplayRowHeights()
         {
             var rowHeights = Enumerable.Repeat(double.NaN, ActualDisplayRowCount).ToArray();
             if (AreIndividualItemHeightsApplied)
