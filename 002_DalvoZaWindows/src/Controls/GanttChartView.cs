@@ -557,8 +557,8 @@ namespace DalvoZa.Windows.Controls
         /// </summary>
         private static bool DefaultDependencyCreationValidatorProvider(GanttChartItem dependentItem, GanttChartItem item)
         {
-            GanttChartView view = dependentItem.GanttChartView as GanttChartView;
-            if (view == null || item.GanttChartView != view)
+            GanttChartView view = dependentItem.GetChartView();
+            if (view == null || item.GetChartView() != view)
                 return false;
             GanttChartItemCollection items = view.managedItems;
             if (items == null)
