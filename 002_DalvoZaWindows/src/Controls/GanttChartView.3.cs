@@ -619,6 +619,7 @@ namespace DalvoZa.Windows.Controls
             // constraints are coerced again because working time changed.
             if ((int)WorkingWeekFinish <= (int)WorkingWeekStart)
                 WorkingWeekFinish = WorkingWeekStart;
+            CoerceVisibleTime();
             if (managedItems != null)
             {
                 foreach (var item in managedItems)
@@ -681,6 +682,7 @@ namespace DalvoZa.Windows.Controls
             // one tick, and then items are coerced again.
             if (WorkingDayFinish <= WorkingDayStart)
                 WorkingDayFinish = (TimeOfDay)WorkingDayStart.Add(TimeSpan.FromTicks(1));
+            CoerceVisibleTime();
             if (managedItems != null)
             {
                 foreach (var item in managedItems)
