@@ -445,8 +445,9 @@ namespace DalvoZa.Windows.Controls
             if (currentTimeLineUpdateTimer == null)
             {
                 currentTimeLineUpdateTimer = new DispatcherTimer();
-                currentTimeLineUpdateTimer.Tick += CurrentTimeLineUpdateTimer_Tick;
             }
+            // The Tick handler detached above is attached again for the new interval.
+            currentTimeLineUpdateTimer.Tick += CurrentTimeLineUpdateTimer_Tick;
             currentTimeLineUpdateTimer.Interval = CurrentTimeLineUpdateInterval;
             currentTimeLineUpdateTimer.Start();
         }
