@@ -419,7 +419,7 @@ namespace DalvoZa.Windows.Controls
             var itemSchedule = GetItemSchedule(item);
             if (itemSchedule == null)
                 return null;
-            if (!(item.GanttChartView is GanttChartView ganttChartView))
+            if (!(item.GetChartView() is GanttChartView ganttChartView))
                 return null;
             return GetNonworkingHighlightIntervalsInternal(highlight, itemSchedule, ganttChartView);
         }
