@@ -306,6 +306,10 @@ namespace DalvoZa.Windows.Controls
             if (itemsDuringEnforcingTaskDepencencyConstraints == null)
                 itemsDuringEnforcingTaskDepencencyConstraints = new Stack<GanttChartItem>();
             var step = 0;
+            // The item changes made here start no other enforcement from the item setters, which
+            // would run with its own reference time and started-task choice.
+            var wasDuringEnsureDependencyConstraintsOperation = isDuringEnsureDependencyConstraintsOperation;
+            isDuringEnsureDependencyConstraintsOperation = true;
             // Each step runs a forward pass and, if anything moved and steps remain, a reverse
             // pass. The loop stops at the first step with no change or after
             // AreTaskDependencyConstraintsEnabledMaxSteps + 1 steps, so chains that do not settle
@@ -327,6 +331,7 @@ namespace DalvoZa.Windows.Controls
                 step++;
             }
             while (step <= AreTaskDependencyConstraintsEnabledMaxSteps);
+            isDuringEnsureDependencyConstraintsOperation = wasDuringEnsureDependencyConstraintsOperation;
         }
 
         private void EnsureDependencyConstraints(GanttChartItem ganttChartItem, bool includeStarted, DateTime start, ref bool hadChanges)
@@ -617,8 +622,12 @@ namespace DalvoZa.Windows.Controls
             var hadChanges = false;
             // The task is first moved to the reference time, then pushed forward only as far as
             // its own links require. Other tasks are not re-checked.
+            // So the move starts no enforcement from the item setters.
+            var wasDuringEnsureDependencyConstraintsOperation = isDuringEnsureDependencyConstraintsOperation;
+            isDuringEnsureDependencyConstraintsOperation = true;
             item.RescheduleToStart(start.Value);
             EnsureDependencyConstraints(item, includeStarted, start.Value, ref hadChanges);
+            isDuringEnsureDependencyConstraintsOperation = wasDuringEnsureDependencyConstraintsOperation;
             return hadChanges;
         }
 
