@@ -421,6 +421,12 @@ namespace DalvoZa.Windows.Controls
                 asyncTimer.Stop();
             isAsyncTimerPaused = false;
             asyncItemCount = -1;
+            // The collection presented for the previous Items lets go of its items, whose
+            // hierarchy, visibility and rows the new one keeps; the view first detaches from it.
+            var previousItems = originalItems != null ? ItemsSource as GanttChartItemCollection : null;
+            ItemsSource = null;
+            if (previousItems != null)
+                previousItems.Clear();
             if (originalItems != null)
                 originalItems.CollectionChanged -= OriginalItems_CollectionChanged;
             originalItems = Items;
