@@ -221,9 +221,11 @@ namespace DalvoZa.Windows.Controls
             Dispatcher.BeginInvoke(new ThreadStart(delegate
             {
                 isWaitingToHandleVisibilityChanged = false;
-                GanttChartItem item = sender as GanttChartItem;
-                if (item.IsVisible && item.ScheduleChartItem != null)
-                    item.ScheduleChartItem.UpdateActualDisplayLineIndexes();
+                // The rows of all the bars shown now are laid out, so that those of the other
+                // items of the burst are not missed.
+                if (managedItems != null)
+                    foreach (var scheduleChartItem in managedItems.Where(i => i.IsVisible && i.ScheduleChartItem != null).Select(i => i.ScheduleChartItem).Distinct().ToArray())
+                        scheduleChartItem.UpdateActualDisplayLineIndexes();
             }));
         }
         public bool IsItemLoadCompleted
