@@ -684,7 +684,7 @@ namespace DalvoZa.Windows.Controls
                             // Each share becomes a percentage rounded to two decimals. For
                             // allocations 1 and 2 the total is 3, giving "[33.33%]" and
                             // "[66.67%]". A single assignment is written without a percentage.
-                            assignmentsContent += assignmentsContentItemEntry.Key + (hasMultipleEntries ? " [" + Math.Round(assignmentsContentItemEntry.Value / totalAllocation * 100 * 100) / 100 + "%]": "");
+                            assignmentsContent += assignmentsContentItemEntry.Key + (hasMultipleEntries ? " [" + (Math.Round(assignmentsContentItemEntry.Value / totalAllocation * 100 * 100) / 100).ToString(CultureInfo.InvariantCulture) + "%]": "");
                         }
                         task.AssignmentsContent = assignmentsContent;
                     }
