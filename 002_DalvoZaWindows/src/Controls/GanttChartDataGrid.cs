@@ -47,6 +47,8 @@ namespace DalvoZa.Windows.Controls
         {
             // The main view is set before any item is managed, so that the items take this grid as their view.
             GanttChartView = new GanttChartView { MainGanttChartView = this };
+            // The attached GanttChartView.Scales of the grid is the chart's own collection, so scales declared on the grid reach the chart.
+            GanttChartView.SetScales(this, GanttChartView.Scales);
             GanttChartView.SetBinding(GanttChartView.IsReadOnlyProperty, new Binding("IsReadOnly") { Source = this });
             // Rows are added, removed and ordered only through Items, which the chart shows in the same order.
             AutoGenerateColumns = false;
