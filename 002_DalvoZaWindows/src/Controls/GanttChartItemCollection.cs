@@ -401,17 +401,7 @@ namespace DalvoZa.Windows.Controls
         /// </summary>
         public GanttChartItem GetParent(int index)
         {
-            if (index < 0 || index >= Count) return null;
-            var item = this[index];
-            int desiredIndentation = item.Indentation;
-            if (desiredIndentation <= 0) return null;
-            for (; index-- > 0; )
-            {
-                item = this[index];
-                if (item.Indentation < desiredIndentation) return item;
-                if (item.Indentation <= 0) break;
-            }
-            return null;
+            return LinearHierarchyStructure.GetParent(this, index);
         }
 
         /// <summary>
@@ -427,24 +417,7 @@ namespace DalvoZa.Windows.Controls
         /// </summary>
         public IEnumerable<GanttChartItem> GetAllParents(int index)
         {
-            if (index >= 0 && index < Count)
-            {
-                var item = this[index];
-                int indentation = item.Indentation;
-                if (indentation > 0)
-                {
-                    for (; index-- > 0; )
-                    {
-                        item = this[index];
-                        if (item.Indentation < indentation)
-                        {
-                            yield return item;
-                            indentation = item.Indentation;
-                        }
-                        if (item.Indentation <= 0) break;
-                    }
-                }
-            }
+            return LinearHierarchyStructure.GetAllParents(this, index);
         }
 
         /// <summary>
@@ -460,20 +433,7 @@ namespace DalvoZa.Windows.Controls
         /// </summary>
         public IEnumerable<GanttChartItem> GetChildren(int index)
         {
-            if (index >= 0 && index < Count)
-            {
-                var item = this[index];
-                int indentation = item.Indentation;
-                if (indentation >= 0)
-                {
-                    for (; ++index < Count; )
-                    {
-                        item = this[index];
-                        if (item.Indentation <= indentation) break;
-                        if (item.Indentation == indentation + 1) yield return item;
-                    }
-                }
-            }
+            return LinearHierarchyStructure.GetChildren(this, index);
         }
 
         /// <summary>
@@ -489,20 +449,7 @@ namespace DalvoZa.Windows.Controls
         /// </summary>
         public IEnumerable<GanttChartItem> GetAllChildren(int index)
         {
-            if (index >= 0 && index < Count)
-            {
-                var item = this[index];
-                int indentation = item.Indentation;
-                if (indentation >= 0)
-                {
-                    for (; ++index < Count; )
-                    {
-                        item = this[index];
-                        if (item.Indentation <= indentation) break;
-                        yield return item;
-                    }
-                }
-            }
+            return LinearHierarchyStructure.GetAllChildren(this, index);
         }
 
         /// <summary>

@@ -28,19 +28,7 @@ namespace DalvoZa.Windows.Controls
         /// <returns>The direct parent item if exists; otherwise null value is returned.</returns>
         public ScheduleChartItem GetParent(int index)
         {
-            // An invalid index, including -1 for an unmanaged item, gives null; items at
-            // indentation 0 or less have no parent.
-            if (index < 0 || index >= Count) return null;
-            var item = this[index];
-            int desiredIndentation = item.Indentation;
-            if (desiredIndentation <= 0) return null;
-            for (; index-- > 0; )
-            {
-                item = this[index];
-                if (item.Indentation < desiredIndentation) return item;
-                if (item.Indentation <= 0) break;
-            }
-            return null;
+            return LinearHierarchyStructure.GetParent(this, index);
         }
 
         /// <summary>
@@ -62,26 +50,7 @@ namespace DalvoZa.Windows.Controls
         /// <returns>All the parent items</returns>
         public IEnumerable<ScheduleChartItem> GetAllParents(int index)
         {
-            if (index >= 0 && index < Count)
-            {
-                var item = this[index];
-                int indentation = item.Indentation;
-                if (indentation > 0)
-                {
-                    // Each parent found lowers the level sought, so parents come nearest first:
-                    // from an item at 3 after items at 0, 1 and 2, it yields 2, 1, then 0.
-                    for (; index-- > 0; )
-                    {
-                        item = this[index];
-                        if (item.Indentation < indentation)
-                        {
-                            yield return item;
-                            indentation = item.Indentation;
-                        }
-                        if (item.Indentation <= 0) break;
-                    }
-                }
-            }
+            return LinearHierarchyStructure.GetAllParents(this, index);
         }
 
         /// <summary>
@@ -103,24 +72,7 @@ namespace DalvoZa.Windows.Controls
         /// <returns>The direct children items</returns>
         public IEnumerable<ScheduleChartItem> GetChildren(int index)
         {
-            if (index >= 0 && index < Count)
-            {
-                var item = this[index];
-                int indentation = item.Indentation;
-                if (indentation >= 0)
-                {
-                    // The scan ends at the first item that is not deeper, so only the contiguous
-                    // block is considered.
-                    for (; ++index < Count; )
-                    {
-                        item = this[index];
-                        if (item.Indentation <= indentation) break;
-                        // Only items exactly one level deeper count; an item at 2 directly under
-                        // one at 0 is not returned.
-                        if (item.Indentation == indentation + 1) yield return item;
-                    }
-                }
-            }
+            return LinearHierarchyStructure.GetChildren(this, index);
         }
 
         /// <summary>
@@ -142,20 +94,7 @@ namespace DalvoZa.Windows.Controls
         /// <returns>All the children items</returns>
         public IEnumerable<ScheduleChartItem> GetAllChildren(int index)
         {
-            if (index >= 0 && index < Count)
-            {
-                var item = this[index];
-                int indentation = item.Indentation;
-                if (indentation >= 0)
-                {
-                    for (; ++index < Count; )
-                    {
-                        item = this[index];
-                        if (item.Indentation <= indentation) break;
-                        yield return item;
-                    }
-                }
-            }
+            return LinearHierarchyStructure.GetAllChildren(this, index);
         }
 
         /// <summary>
@@ -208,6 +147,93 @@ namespace DalvoZa.Windows.Controls
                 if (!item.HasChildren)
                 {
                     yield return item;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Implements the hierarchy queries over a list of items ordered as a tree by their indentation, for the schedule chart and Gantt chart item collections.
+    /// </summary>
+    internal static class LinearHierarchyStructure
+    {
+        internal static T GetParent<T>(IList<T> items, int index) where T : DataTreeGridItem
+        {
+            // An invalid index, including -1 for an unmanaged item, gives null; items at
+            // indentation 0 or less have no parent.
+            if (index < 0 || index >= items.Count) return null;
+            var item = items[index];
+            int desiredIndentation = item.Indentation;
+            if (desiredIndentation <= 0) return null;
+            for (; index-- > 0; )
+            {
+                item = items[index];
+                if (item.Indentation < desiredIndentation) return item;
+                if (item.Indentation <= 0) break;
+            }
+            return null;
+        }
+
+        internal static IEnumerable<T> GetAllParents<T>(IList<T> items, int index) where T : DataTreeGridItem
+        {
+            if (index >= 0 && index < items.Count)
+            {
+                var item = items[index];
+                int indentation = item.Indentation;
+                if (indentation > 0)
+                {
+                    // Each parent found lowers the level sought, so parents come nearest first:
+                    // from an item at 3 after items at 0, 1 and 2, it yields 2, 1, then 0.
+                    for (; index-- > 0; )
+                    {
+                        item = items[index];
+                        if (item.Indentation < indentation)
+                        {
+                            yield return item;
+                            indentation = item.Indentation;
+                        }
+                        if (item.Indentation <= 0) break;
+                    }
+                }
+            }
+        }
+
+        internal static IEnumerable<T> GetChildren<T>(IList<T> items, int index) where T : DataTreeGridItem
+        {
+            if (index >= 0 && index < items.Count)
+            {
+                var item = items[index];
+                int indentation = item.Indentation;
+                if (indentation >= 0)
+                {
+                    // The scan ends at the first item that is not deeper, so only the contiguous
+                    // block is considered.
+                    for (; ++index < items.Count; )
+                    {
+                        item = items[index];
+                        if (item.Indentation <= indentation) break;
+                        // Only items exactly one level deeper count; an item at 2 directly under
+                        // one at 0 is not returned.
+                        if (item.Indentation == indentation + 1) yield return item;
+                    }
+                }
+            }
+        }
+
+        internal static IEnumerable<T> GetAllChildren<T>(IList<T> items, int index) where T : DataTreeGridItem
+        {
+            if (index >= 0 && index < items.Count)
+            {
+                var item = items[index];
+                int indentation = item.Indentation;
+                if (indentation >= 0)
+                {
+                    for (; ++index < items.Count; )
+                    {
+                        item = items[index];
+                        if (item.Indentation <= indentation) break;
+                        yield return item;
+                    }
                 }
             }
         }
