@@ -20,11 +20,5 @@ namespace DalvoZa.Windows.Licensing
             lock (licensedTypes)
                 licensedTypes.Add(type);
         }
-
-        internal static bool IsLicensed(Type type)
-        {
-            lock (licensedTypes)
-                return licensedTypes.Contains(type);
-        }
     }
 }
