@@ -587,13 +587,16 @@ namespace DalvoZa.Windows.Controls
             if (!double.IsNaN(ItemHeight))
             {
                 // When individual item heights are not applied, the vertical offset snaps to a
-                // whole row. IEEERemainder returns a value in [-ItemHeight/2, ItemHeight/2]. A
-                // positive remainder is shifted by -ItemHeight, so the offset is always rounded up
-                // to the next row boundary. Example: offset 45 with height 20 gives a remainder of
-                // 5, a diff of -15, and a new offset of 60.
+                // whole row. IEEERemainder returns a value in [-ItemHeight/2, ItemHeight/2]; the
+                // remainder is shifted by one row where needed so that the offset is rounded in the
+                // direction of the scroll: up to the next row boundary when scrolling down, down to
+                // the previous one when scrolling up. Example: with height 20, offset 45 gives a
+                // remainder of 5 and a new offset of 60 when scrolling down, 40 when scrolling up.
                 var diff = AreIndividualItemHeightsApplied ? 0 : Math.IEEERemainder(scrollViewer.VerticalOffset, ItemHeight);
-                if (diff > 0)
+                if (e.VerticalChange > 0 && diff > 0)
                     diff -= ItemHeight;
+                else if (e.VerticalChange < 0 && diff < 0)
+                    diff += ItemHeight;
                 // This flag suppresses the ScrollChanged event raised by the corrective scroll,
                 // which would otherwise re-enter this handler.
                 isDuringInternalScrollUpdate = true;

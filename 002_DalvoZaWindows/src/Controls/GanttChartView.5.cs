@@ -526,6 +526,7 @@ namespace DalvoZa.Windows.Controls
                 IsExpanded = item.IsExpanded,
                 Start = item.CompletedFinish,
                 Finish = item.Finish,
+                CompletedFinish = item.CompletedFinish,
                 AssignmentsContent = item.AssignmentsContent,
                 Schedule = item.Schedule,
                 WbsIndexString = item.WbsIndexString,
@@ -621,11 +622,14 @@ namespace DalvoZa.Windows.Controls
                 return false;
             var hadChanges = false;
             // The task is first moved to the reference time, then pushed forward only as far as
-            // its own links require. Other tasks are not re-checked.
+            // its own links require. Other tasks are not re-checked. The move counts as a change
+            // as well as the push.
             // So the move starts no enforcement from the item setters.
             var wasDuringEnsureDependencyConstraintsOperation = isDuringEnsureDependencyConstraintsOperation;
             isDuringEnsureDependencyConstraintsOperation = true;
+            var previousStart = item.Start;
             item.RescheduleToStart(start.Value);
+            hadChanges = item.Start != previousStart;
             EnsureDependencyConstraints(item, includeStarted, start.Value, ref hadChanges);
             isDuringEnsureDependencyConstraintsOperation = wasDuringEnsureDependencyConstraintsOperation;
             return hadChanges;

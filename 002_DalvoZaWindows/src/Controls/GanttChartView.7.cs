@@ -153,14 +153,14 @@ namespace DalvoZa.Windows.Controls
         {
             public IList Collection { get; set; }
             public int Index { get; set; }
-            public DependencyObject Item { get; set; }
+            public object Item { get; set; }
         }
 
         internal class ItemRemoval : Change
         {
             public IList Collection { get; set; }
             public int Index { get; set; }
-            public DependencyObject Item { get; set; }
+            public object Item { get; set; }
         }
 
         internal class ItemPropertyChange : Change

@@ -95,15 +95,16 @@ namespace DalvoZa.Windows.Controls
         }
 
         /// <summary>
-        /// A new unit starts only for an unlinked change that comes at least UndoLinkingTimeLimit
-        /// after the previous change. With an empty queue, DateTime.MinValue is used, so the first
-        /// change always opens a unit. Linked changes never add a unit of their own.
+        /// A new unit starts for a change that comes at least UndoLinkingTimeLimit after the
+        /// previous change, unless both are linked. With an empty queue, DateTime.MinValue is used,
+        /// so the first change always opens a unit. A linked change that follows a linked one
+        /// belongs to its unit, so a drag opens one unit with its first change.
         /// </summary>
         private void IncreaseUndoUnitCount(Change change)
         {
-            if (change.IsLinked)
-                return;
             Change previousChange = undoableOperations.Count > 0 ? undoableOperations[undoableOperations.Count - 1] : null;
+            if (change.IsLinked && previousChange != null && previousChange.IsLinked)
+                return;
             DateTime previousDateTime = previousChange != null ? previousChange.DateTime : DateTime.MinValue;
             if (change.DateTime - previousDateTime >= UndoLinkingTimeLimit)
                 undoUnitCount++;

@@ -54,10 +54,11 @@ namespace DalvoZa.Windows.Controls
         protected new virtual void OnGanttChartItemsChanged()
         {
             // Detach from the previous collection first, or its later changes would still be
-            // mirrored after it is replaced.
+            // mirrored after it is replaced, and remove its bars from the base list.
             if (this.managedGanttChartItems != null)
             {
                 this.managedGanttChartItems.CollectionChanged -= ManagedGanttChartItems_CollectionChanged;
+                ClearManagedGanttChartItems();
             }
             this.managedGanttChartItems = this.GanttChartItems; // Adopt and use new collection.
             if (this.managedGanttChartItems != null)
@@ -65,8 +66,6 @@ namespace DalvoZa.Windows.Controls
                 // Owners are set before the bars are inserted, so each bar already points back to
                 // this row when it appears in the chart.
                 SetManagedGanttChartItems(this.managedGanttChartItems);
-                // Only inserts; bars from a previously assigned collection are not removed from
-                // the base list here.
                 AddManagedGanttChartItems(0, this.managedGanttChartItems);
                 this.managedGanttChartItems.CollectionChanged += ManagedGanttChartItems_CollectionChanged;
             }

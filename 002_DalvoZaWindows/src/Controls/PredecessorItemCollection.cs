@@ -31,6 +31,11 @@ namespace DalvoZa.Windows.Controls
         {
             Attach(item);
             base.InsertItem(index, item);
+            // Recorded after the constraints that the new link applies, so Undo removes the link
+            // before it moves the pushed successor back.
+            var view = GetUndoChartView();
+            if (view != null)
+                view.PushUndoOperation(new GanttChartView.ItemInsertion { Collection = this, Index = index, Item = item });
         }
 
         protected override void SetItem(int index, PredecessorItem item)
@@ -45,6 +50,18 @@ namespace DalvoZa.Windows.Controls
             var item = this[index];
             base.RemoveItem(index);
             Detach(item);
+            var view = GetUndoChartView();
+            if (view != null)
+                view.PushUndoOperation(new GanttChartView.ItemRemoval { Collection = this, Index = index, Item = item });
+        }
+
+        /// <summary>
+        /// The chart that records link changes for undo: that of the dependent item, when its undo is enabled.
+        /// </summary>
+        private GanttChartView GetUndoChartView()
+        {
+            var view = dependentItem != null ? dependentItem.GetChartView() : null;
+            return view != null && view.IsUndoEnabled ? view : null;
         }
 
         protected override void ClearItems()
