@@ -814,7 +814,7 @@ namespace DalvoZa.Windows.Controls.Pert
 
         /// <summary>
         /// Drops the three cache entries linking this task, its source predecessor list and the
-        /// diagram list, and detaches the collection handler.
+        /// diagram list, and detaches the collection handler and those of the predecessors in the list.
         /// </summary>
         private void FinalizePredecessorSourceChangeHandling(object ganttChartItemDataContext)
         {
@@ -823,6 +823,8 @@ namespace DalvoZa.Windows.Controls.Pert
             if (cachedReferencedPredecessorConversions.ContainsKey(ganttChartItemDataContext))
             {
                 INotifyCollectionChanged predecessorCollection = cachedReferencedPredecessorConversions[ganttChartItemDataContext];
+                foreach (var customDescriptor in (IEnumerable)predecessorCollection)
+                    FinalizeSourcePredecessorItemChangeHandling(customDescriptor);
                 predecessorCollection.CollectionChanged -= SourcePredecessorCollection_CollectionChanged;
                 cachedReferencedPredecessorConversions.Remove(ganttChartItemDataContext);
                 cachedPredecessorsReferredItemCollections.Remove(predecessorCollection);
@@ -855,6 +857,12 @@ namespace DalvoZa.Windows.Controls.Pert
             cachedPredecessorsReferredItemCollections.Add(predecessorCollection, items);
             cachedReferencedPredecessorConversions.Add(ganttChartItemDataContext, predecessorCollection);
             predecessorCollection.CollectionChanged += SourcePredecessorCollection_CollectionChanged;
+            // The predecessors already in the list are followed too, paired with the diagram
+            // predecessors by position, as those added later are.
+            var predecessorEnumerator = predecessors.GetEnumerator();
+            var predecessorEnumerator2 = item.Predecessors.GetEnumerator();
+            while (predecessorEnumerator.MoveNext() && predecessorEnumerator2.MoveNext())
+                InitializeSourcePredecessorItemChangeHandling(predecessorEnumerator.Current, predecessorEnumerator2.Current, items);
         }
 
         /// <summary>

@@ -750,6 +750,8 @@ namespace DalvoZa.Windows.Controls.Pert
 			if (cachedReferencedPredecessorConversions.ContainsKey(ganttChartItemDataContext))
 			{
 				var sourceCollection = cachedReferencedPredecessorConversions[ganttChartItemDataContext];
+				foreach (var source in (IEnumerable)sourceCollection)
+					FinalizeSourcePredecessorItemChangeHandling(source);
 				sourceCollection.CollectionChanged -= SourcePredecessorCollection_CollectionChanged;
 				cachedReferencedPredecessorConversions.Remove(ganttChartItemDataContext);
 				cachedPredecessorsReferredItemCollections.Remove(sourceCollection);
@@ -781,6 +783,12 @@ namespace DalvoZa.Windows.Controls.Pert
 			cachedPredecessorsReferredItemCollections.Add(sourceCollection, items);
 			cachedReferencedPredecessorConversions.Add(ganttChartItemDataContext, sourceCollection);
 			sourceCollection.CollectionChanged += SourcePredecessorCollection_CollectionChanged;
+			// The links already in the list are watched too, paired with the chart links by
+			// position, as the links added later are.
+			var sourceEnumerator = value.GetEnumerator();
+			var targetEnumerator = item.Predecessors.GetEnumerator();
+			while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
+				InitializeSourcePredecessorItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current, items);
 		}
 
 		void SourcePredecessorCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
