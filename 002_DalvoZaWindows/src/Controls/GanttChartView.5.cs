@@ -620,16 +620,15 @@ namespace DalvoZa.Windows.Controls
             if (item.HasChildren || item.Start <= start.Value || (!includeStarted && item.HasStarted) || 
                 (dependenciesOnly && (item.Predecessors == null || item.Predecessors.Count == 0) && GetAllParents(item).All(i => i.Predecessors == null || i.Predecessors.Count == 0)))
                 return false;
-            var hadChanges = false;
             // The task is first moved to the reference time, then pushed forward only as far as
-            // its own links require. Other tasks are not re-checked. The move counts as a change
-            // as well as the push.
+            // its own links require. Other tasks are not re-checked.
             // So the move starts no enforcement from the item setters.
             var wasDuringEnsureDependencyConstraintsOperation = isDuringEnsureDependencyConstraintsOperation;
             isDuringEnsureDependencyConstraintsOperation = true;
+            // The move counts as a change as well as the push.
             var previousStart = item.Start;
             item.RescheduleToStart(start.Value);
-            hadChanges = item.Start != previousStart;
+            var hadChanges = item.Start != previousStart;
             EnsureDependencyConstraints(item, includeStarted, start.Value, ref hadChanges);
             isDuringEnsureDependencyConstraintsOperation = wasDuringEnsureDependencyConstraintsOperation;
             return hadChanges;
