@@ -158,14 +158,28 @@ namespace DalvoZa.Windows.Controls
                     if (e.OldItems != null)
                     {
                         foreach (DataTreeGridItem item in e.OldItems)
+                        {
                             item.PropertyChanged -= this.Item_PropertyChanged;
+                            this.FinalizeSourceItemChangeHandling(item.Tag);
+                        }
                         this.RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+                    }
+                    else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+                    {
+                        // A cleared target carries no old items: the whole source list goes.
+                        foreach (var item in (IList)dataContext)
+                            this.FinalizeSourceItemChangeHandling(item);
+                        this.RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
                     }
                     if (e.NewItems != null)
                     {
                         this.InsertCustomDataTreeGridItems(dataContext, e.NewStartingIndex, e.NewItems);
                         foreach (DataTreeGridItem item in e.NewItems)
+                        {
                             item.PropertyChanged += this.Item_PropertyChanged;
+                            if (this.UpdateTargetOnSourceChanges)
+                                this.InitializeSourceItemChangeHandling(item.Tag, item);
+                        }
                     }
 
                     this.isDuringInternalSourceUpdate = false;
