@@ -104,6 +104,8 @@ namespace DalvoZa.Windows.Controls
 		double verticalChange;
 		void Thumb_DragStarted(object sender, DragStartedEventArgs e)
 		{
+			// A press that is released with no delta must not drop on the previous drag's target.
+			dragOverItem = null;
 			var item = DataContext as GanttChartItem;
 			if (item == null)
 				return;

@@ -648,16 +648,16 @@ namespace DalvoZa.Windows.Controls
                 {
                     #region Zoom
                     // Each wheel notch reports a delta of 120, so the width is scaled by speed
-                    // times the number of notches. Example: speed 2 and delta -240 divide
-                    // HourWidth by 4, while delta 120 multiplies it by 2.
+                    // to the power of the number of notches. Example: speed 2 and delta -240
+                    // divide HourWidth by 4, while delta 120 multiplies it by 2.
                     var speed = IsMouseWheelZoomEnabledSpeed;
                     var delta = e.Delta;
                     var width = HourWidth;
                     if (delta < 0)
                     {
-                        // This divides by the full product, so a speed below 1 makes a backward
-                        // notch widen the hours instead of narrowing them.
-                        width /= speed * (-delta / 120d);
+                        // A speed below 1 makes a backward notch widen the hours instead of
+                        // narrowing them.
+                        width /= Math.Pow(speed, -delta / 120d);
                         var minWidth = IsMouseWheelZoomEnabledMinHourWidth;
                         if (IsFittingToTimelinePageEnabled && scrollContentPresenter != null)
                         {
@@ -679,7 +679,7 @@ namespace DalvoZa.Windows.Controls
                     }
                     else if (delta > 0)
                     {
-                        width *= speed * (delta / 120d);
+                        width *= Math.Pow(speed, delta / 120d);
                         var maxWidth = IsMouseWheelZoomEnabledMaxHourWidth;
                         if (width > maxWidth)
                             width = maxWidth;

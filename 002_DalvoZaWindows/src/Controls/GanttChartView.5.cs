@@ -450,8 +450,9 @@ namespace DalvoZa.Windows.Controls
                 // MinFinish raises the required finish, never lowers it.
                 if (ganttChartItem.MinFinish != null && value < ganttChartItem.MinFinish)
                     value = ganttChartItem.MinFinish.Value;
-                // Only a finish later than the required value is changed.
-                if (ganttChartItem.Finish > value)
+                // Only a finish earlier than the required value is changed: it is pushed to that
+                // value.
+                if (ganttChartItem.Finish < value)
                 {
                     // Do not make it a milestone on start change
                     if (ganttChartItem.Start <= value)

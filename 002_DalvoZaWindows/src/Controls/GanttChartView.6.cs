@@ -141,8 +141,9 @@ namespace DalvoZa.Windows.Controls
                             var load = (double)key;
                             var loadTime = resourceLoadCalendar[load];
                             // Loads that end before this task starts do not overlap it and produce
-                            // no combined level.
-                            if (loadTime <= constrainedStart)
+                            // no combined level. A started task that kept its start is measured
+                            // from that start.
+                            if (loadTime <= task.Start)
                                 continue;
                             // Add this new leveled load
                             var newLoad = load + taskResourceUnits;
@@ -680,10 +681,12 @@ namespace DalvoZa.Windows.Controls
         /// <param name="scheduleChartItems">A collection of schedule chart items to be processed.</param>
         public void DisposeScheduleChartItems(ObservableCollection<ScheduleChartItem> scheduleChartItems)
         {
-            // Unhooks the sync handlers and clears the tags, so the copies no longer refer to the
-            // tasks or trigger updates on them.
+            // Unhooks the sync handlers of the rows and their copies and clears the tags, so the
+            // copies no longer refer to the tasks or trigger updates on them.
             foreach (var scheduleChartItem in scheduleChartItems)
             {
+                scheduleChartItem.GanttChartItemsChanged -= ScheduleChartItem_GanttChartItemsChanged;
+                scheduleChartItem.GanttChartItemsChanged -= UnassignedScheduleChartItem_GanttChartItemsChanged;
                 if (scheduleChartItem.GanttChartItems != null)
                 {
                     foreach (var ganttChartItem in scheduleChartItem.GanttChartItems)

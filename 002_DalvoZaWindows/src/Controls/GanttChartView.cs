@@ -97,10 +97,12 @@ namespace DalvoZa.Windows.Controls
                 case NotifyCollectionChangedAction.Remove:
                     RemoveManagedItems(e.OldItems);
                     break;
-                // Replace, Move and Reset are not applied as a diff. Every current item is
-                // unsubscribed and then subscribed again, so items present both before and after
-                // are never subscribed twice.
+                // Replace, Move and Reset are not applied as a diff. The replaced items and every
+                // current item are unsubscribed, and the current items subscribed again, so items
+                // present both before and after are never subscribed twice.
                 default:
+                    if (e.OldItems != null)
+                        RemoveManagedItems(e.OldItems);
                     ClearManagedItems();
                     AddManagedItems(managedItems);
                     break;

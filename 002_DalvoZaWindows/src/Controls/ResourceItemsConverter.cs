@@ -203,21 +203,41 @@ namespace DalvoZa.Windows.Controls
                     if (this.isDuringInternalTargetUpdate)
                         return;
                     this.isDuringInternalSourceUpdate = true;
-                    if (e.OldItems != null)
+                    try
                     {
-                        foreach (ScheduleChartItem scheduleChartItem in e.OldItems)
-                            scheduleChartItem.PropertyChanged -= Item_PropertyChanged;
-                        // Removal uses the target indexes, so the source must keep the same order
-                        // as the target.
-                        this.RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+                        if (e.OldItems != null)
+                        {
+                            foreach (ScheduleChartItem scheduleChartItem in e.OldItems)
+                            {
+                                scheduleChartItem.PropertyChanged -= Item_PropertyChanged;
+                                this.FinalizeSourceItemChangeHandling(scheduleChartItem.Tag);
+                            }
+                            // Removal uses the target indexes, so the source must keep the same order
+                            // as the target.
+                            this.RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+                        }
+                        else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+                        {
+                            // A cleared target carries no old items: the whole source list goes.
+                            foreach (var item in (IList)dataContext)
+                                this.FinalizeSourceItemChangeHandling(item);
+                            this.RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
+                        }
+                        if (e.NewItems != null)
+                        {
+                            this.InsertCustomScheduleChartItems(dataContext, e.NewStartingIndex, e.NewItems);
+                            foreach (ScheduleChartItem scheduleChartItem in e.NewItems)
+                            {
+                                scheduleChartItem.PropertyChanged += Item_PropertyChanged;
+                                if (this.UpdateTargetOnSourceChanges)
+                                    this.InitializeSourceItemChangeHandling(scheduleChartItem.Tag, scheduleChartItem);
+                            }
+                        }
                     }
-                    if (e.NewItems != null)
+                    finally
                     {
-                        this.InsertCustomScheduleChartItems(dataContext, e.NewStartingIndex, e.NewItems);
-                        foreach (ScheduleChartItem scheduleChartItem in e.NewItems)
-                            scheduleChartItem.PropertyChanged += Item_PropertyChanged;
+                        this.isDuringInternalSourceUpdate = false;
                     }
-                    this.isDuringInternalSourceUpdate = false;
                 };
 
             return scheduleChartItems;

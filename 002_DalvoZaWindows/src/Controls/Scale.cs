@@ -260,10 +260,12 @@ namespace DalvoZa.Windows.Controls
 			if (scale == null)
 				return;
 			// Switching to Custom runs OnScaleTypeChanged, which regenerates the intervals. If
-			// ScaleType is already Custom no change is raised, so nothing is regenerated here.
+			// ScaleType is already Custom no change is raised, so they are regenerated here.
 			// Clearing the provider leaves ScaleType as it is.
-			if (scale.IntervalProvider != null)
+			if (scale.IntervalProvider != null && scale.ScaleType != ScaleType.Custom)
 				scale.ScaleType = ScaleType.Custom;
+			else
+				scale.UpdateIntervals();
 		}
 
 		/// <summary>
@@ -529,7 +531,7 @@ namespace DalvoZa.Windows.Controls
 							// long as the interval still ends after it. s always advances to the
 							// provider's own finish.
 							if (interval.TimeInterval.Start != s && interval.TimeInterval.Finish > s) // Partial interval.
-								intervals[i] = new ScaleInterval(s, interval.TimeInterval.Finish);
+								intervals[i] = interval = new ScaleInterval(s, interval.TimeInterval.Finish);
 							s = interval.TimeInterval.Finish;
 						}
 						// After the loop i equals the array length, so --i addresses the last

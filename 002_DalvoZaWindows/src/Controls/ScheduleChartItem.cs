@@ -314,13 +314,15 @@ namespace DalvoZa.Windows.Controls
                     // Find the first line not used by a preceding item overlapping this item.
                     int line;
                     // With no view the search has no upper bound and stops at the first free line.
-                    // With a view, if no line below MaxLineCountPerRow is free, line ends at
-                    // MaxLineCountPerRow.
+                    // With a view, if no line below MaxLineCountPerRow is free, the bar shares the
+                    // last allowed line.
                     for (line = 0; scheduleChartView == null || line < scheduleChartView.MaxLineCountPerRow; line += 1)
                         if (!items.Take(pos).Where(li => li != item && li.ActualDisplayLineIndex == line).Any(li =>
                             li.Start < item.Start && li.Finish > item.Start || li.Start < item.Finish && li.Finish > item.Finish ||
                             li.Start >= item.Start && li.Finish <= item.Finish || li.Start <= item.Start && li.Finish >= item.Finish))
                             break;
+                    if (scheduleChartView != null && line > 0 && line == scheduleChartView.MaxLineCountPerRow)
+                        line--;
                     if (line != item.ActualDisplayLineIndex)
                         item.ActualDisplayLineIndex = line;
                 }

@@ -52,9 +52,8 @@ namespace DalvoZa.Windows.Controls
                     UpdateHierarchy(e.OldStartingIndex, 0, false);
                     break;
                 case NotifyCollectionChangedAction.Move:
-                    break;
                 default:
-                    // Reset and Replace land here: every handler is detached and the whole
+                    // Move, Reset and Replace land here: every handler is detached and the whole
                     // collection is taken on again from index 0.
                     ClearManagedItems();
                     AddManagedItems(0, this);

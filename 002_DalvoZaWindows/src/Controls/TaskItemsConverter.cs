@@ -294,14 +294,29 @@ namespace DalvoZa.Windows.Controls
                     if (e.OldItems != null)
                     {
                         foreach (GanttChartItem item in e.OldItems)
+                        {
                             item.PropertyChanged -= Item_PropertyChanged;
+                            FinalizeSourceItemChangeHandling(item.Tag);
+                        }
                         RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+                    }
+                    else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+                    {
+                        // A cleared chart collection carries no old items: the whole source list
+                        // goes.
+                        foreach (var customGanttChartItem in (IList)dataContext)
+                            FinalizeSourceItemChangeHandling(customGanttChartItem);
+                        RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
                     }
                     if (e.NewItems != null)
                     {
                         InsertCustomGanttChartItems(dataContext, e.NewStartingIndex, e.NewItems);
                         foreach (GanttChartItem item in e.NewItems)
+                        {
                             item.PropertyChanged += Item_PropertyChanged;
+                            if (UpdateTargetOnSourceChanges)
+                                InitializeSourceItemChangeHandling(item.Tag, item, result);
+                        }
                     }
 
                     isDuringInternalSourceUpdate = false;
@@ -430,8 +445,18 @@ namespace DalvoZa.Windows.Controls
                             return;
                         }
                         foreach (PredecessorItem item in e.OldItems)
+                        {
                             item.PropertyChanged -= PredecessorItem_PropertyChanged;
+                            FinalizeSourcePredecessorItemChangeHandling(item.Tag);
+                        }
                         RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+                    }
+                    else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+                    {
+                        // Cleared links carry no old items: the whole source list goes.
+                        foreach (var customPredecessorItem in (IList)dataContext)
+                            FinalizeSourcePredecessorItemChangeHandling(customPredecessorItem);
+                        RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
                     }
                     if (e.NewItems != null)
                     {
@@ -466,7 +491,11 @@ namespace DalvoZa.Windows.Controls
                         }
                         InsertCustomPredecessorItems(dataContext, e.NewStartingIndex, e.NewItems);
                         foreach (PredecessorItem item in e.NewItems)
+                        {
                             item.PropertyChanged += PredecessorItem_PropertyChanged;
+                            if (UpdateTargetOnSourceChanges)
+                                InitializeSourcePredecessorItemChangeHandling(item.Tag, item, ganttChartItems);
+                        }
                     }
 
                     isDuringInternalSourceUpdate = false;
