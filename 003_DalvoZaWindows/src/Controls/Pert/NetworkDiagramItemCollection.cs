@@ -83,6 +83,7 @@ namespace DalvoZa.Windows.Controls.Pert
 						successorItem.UpdateDependencyLines();
 					}
 				RemoveManagedSuccessorItems(item);
+				managedSuccessorItems.Remove(item);
 				item.PropertyChanged -= Item_PropertyChanged;
 				item.DependenciesChanged -= Item_DependenciesChanged;
 				managedItems.Remove(item);

@@ -252,20 +252,35 @@ namespace DalvoZa.Windows.Controls.Pert
                     if (e.OldItems != null)
                     {
                         foreach (NetworkDiagramItem item in e.OldItems)
+                        {
                             item.PropertyChanged -= Item_PropertyChanged;
+                            FinalizeSourceItemChangeHandling(item.Tag);
+                        }
                         // The source list is assumed to hold the same items in the same order as
                         // the diagram collection, so diagram indexes are used directly as source
                         // indexes.
                         RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
                     }
+                    else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+                    {
+                        // A cleared diagram collection carries no old items: the whole source list
+                        // goes.
+                        foreach (var customNetworkDiagramItem in (IList)dataContext)
+                            FinalizeSourceItemChangeHandling(customNetworkDiagramItem);
+                        RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
+                    }
                     if (e.NewItems != null)
                     {
                         // Item_PropertyChanged is attached only after the source object exists,
                         // because InsertCustomNetworkDiagramItems sets item.Tag and the handler
-                        // writes through Tag.
+                        // writes through Tag. The new source object is followed as the others are.
                         InsertCustomNetworkDiagramItems(dataContext, e.NewStartingIndex, e.NewItems);
                         foreach (NetworkDiagramItem item in e.NewItems)
+                        {
                             item.PropertyChanged += Item_PropertyChanged;
+                            if (UpdateTargetOnSourceChanges)
+                                InitializeSourceItemChangeHandling(item.Tag, item, ganttChartItems);
+                        }
                     }
                     this.isDuringInternalSourceUpdate = false;
                 };
@@ -397,8 +412,18 @@ namespace DalvoZa.Windows.Controls.Pert
                             return; // Predecessors list is null so no items are expected to be here.
                         }
                         foreach (NetworkPredecessorItem predecessorItem in e.OldItems)
+                        {
                             predecessorItem.PropertyChanged -= PredecessorItem_PropertyChanged;
+                            FinalizeSourcePredecessorItemChangeHandling(predecessorItem.Tag);
+                        }
                         RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+                    }
+                    else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+                    {
+                        // Cleared predecessors carry no old items: the whole source list goes.
+                        foreach (var customPredecessorItem in (IList)dataContext)
+                            FinalizeSourcePredecessorItemChangeHandling(customPredecessorItem);
+                        RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
                     }
                     if (e.NewItems != null)
                     {
@@ -434,7 +459,11 @@ namespace DalvoZa.Windows.Controls.Pert
                         }
                         InsertCustomPredecessorItems(dataContext, e.NewStartingIndex, e.NewItems);
                         foreach (NetworkPredecessorItem predecessorItem in e.NewItems)
+                        {
                             predecessorItem.PropertyChanged += PredecessorItem_PropertyChanged;
+                            if (UpdateTargetOnSourceChanges)
+                                InitializeSourcePredecessorItemChangeHandling(predecessorItem.Tag, predecessorItem, ganttChartItems);
+                        }
                     }
                     this.isDuringInternalSourceUpdate = false;
                 };

@@ -29,10 +29,9 @@ namespace DalvoZa.Windows.Controls.Pert
                     RemoveManagedItems(e.OldStartingIndex, e.OldItems);
                     break;
                 case NotifyCollectionChangedAction.Move:
-                    break;
                 default:
-                    // Reset and Replace rebuild all tracking from the current contents rather than
-                    // applying the change item by item.
+                    // Move, Reset and Replace rebuild all tracking from the current contents rather
+                    // than applying the change item by item.
                     ClearManagedItems();
                     AddManagedItems(0, this);
                     break;
@@ -85,6 +84,7 @@ namespace DalvoZa.Windows.Controls.Pert
                         successorItem.UpdateDependencyLines();
                     }
                 RemoveManagedSuccessorItems(item);
+                managedSuccessorItems.Remove(item);
                 item.PropertyChanged -= Item_PropertyChanged;
                 item.DependenciesChanged -= Item_DependenciesChanged;
                 managedItems.Remove(item);
@@ -187,10 +187,10 @@ namespace DalvoZa.Windows.Controls.Pert
                 yield break;
             foreach (var predecessorItem in item.Predecessors)
             {
-                // Null items are returned unchanged, and so are items that are not in this
-                // collection.
+                // Null items and items that are not in this collection are left out.
                 var managedItem = predecessorItem.Item;
-                yield return managedItem;
+                if (managedItem != null && managedItems.Contains(managedItem))
+                    yield return managedItem;
             }
         }
 

@@ -243,16 +243,31 @@ namespace DalvoZa.Windows.Controls.Pert
 						if (e.OldItems != null)
 						{
 							foreach (PertChartItem item in e.OldItems)
+							{
 								item.PropertyChanged -= Item_PropertyChanged;
+								FinalizeSourceItemChangeHandling(item.Tag);
+							}
 							// Removed chart items are mirrored by index, so the source list must
 							// hold its objects in the same order as the chart collection.
 							RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+						}
+						else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+						{
+							// A cleared chart collection carries no old items: the whole source list
+							// goes.
+							foreach (var customPertChartItem in (IList)dataContext)
+								FinalizeSourceItemChangeHandling(customPertChartItem);
+							RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
 						}
 						if (e.NewItems != null)
 						{
 							InsertCustomPertChartItems(dataContext, e.NewStartingIndex, e.NewItems);
 							foreach (PertChartItem item in e.NewItems)
+							{
 								item.PropertyChanged += Item_PropertyChanged;
+								if (UpdateTargetOnSourceChanges)
+									InitializeSourceItemChangeHandling(item.Tag, item, items);
+							}
 						}
 						isDuringInternalSourceUpdate = false;
 					};
@@ -350,8 +365,18 @@ namespace DalvoZa.Windows.Controls.Pert
 								return;
 							}
 							foreach (PredecessorItem item in e.OldItems)
+							{
 								item.PropertyChanged -= PredecessorItem_PropertyChanged;
+								FinalizeSourcePredecessorItemChangeHandling(item.Tag);
+							}
 							RemoveCustomItems(dataContext, e.OldStartingIndex, e.OldItems.Count);
+						}
+						else if (e.Action == NotifyCollectionChangedAction.Reset && dataContext is IList)
+						{
+							// Cleared links carry no old items: the whole source list goes.
+							foreach (var customPredecessorItem in (IList)dataContext)
+								FinalizeSourcePredecessorItemChangeHandling(customPredecessorItem);
+							RemoveCustomItems(dataContext, 0, ((IList)dataContext).Count);
 						}
 						if (e.NewItems != null)
 						{
@@ -385,7 +410,11 @@ namespace DalvoZa.Windows.Controls.Pert
 							}
 							InsertCustomPredecessorItems(dataContext, e.NewStartingIndex, e.NewItems);
 							foreach (PredecessorItem item in e.NewItems)
+							{
 								item.PropertyChanged += PredecessorItem_PropertyChanged;
+								if (UpdateTargetOnSourceChanges)
+									InitializeSourcePredecessorItemChangeHandling(item.Tag, item, ganttChartItems);
+							}
 						}
 						isDuringInternalSourceUpdate = false;
 					};
