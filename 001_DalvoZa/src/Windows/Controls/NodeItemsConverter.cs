@@ -12,7 +12,7 @@ using System.Globalization;
 namespace DalvoZa.Windows.Controls
 {
     /// <summary>
-    /// Provides a converter for TreeDataGrid items.
+    /// Provides a converter for DataTreeGrid items.
     /// </summary>
     public class NodeItemsConverter : IValueConverter
     {
@@ -21,7 +21,7 @@ namespace DalvoZa.Windows.Controls
         private string isExpandedMember;
 
         /// <summary>
-        /// Gets or sets a value that specifies the underlying source object path for the TreeDataGrid item content.
+        /// Gets or sets a value that specifies the underlying source object path for the DataTreeGrid item content.
         /// </summary>
         public string ContentMember
         {
@@ -37,7 +37,7 @@ namespace DalvoZa.Windows.Controls
         }
 
         /// <summary>
-        /// Gets or sets a value that specifies the underlying source object path for the TreeDataGrid item indentation.
+        /// Gets or sets a value that specifies the underlying source object path for the DataTreeGrid item indentation.
         /// </summary>
         public string IndentationMember
         {
@@ -53,7 +53,7 @@ namespace DalvoZa.Windows.Controls
         }
 
         /// <summary>
-        /// Gets or sets a value that specifies the underlying source object path for the TreeDataGrid item state (IsExpanded value).
+        /// Gets or sets a value that specifies the underlying source object path for the DataTreeGrid item state (IsExpanded value).
         /// </summary>
         public string IsExpandedMember
         {
@@ -70,7 +70,7 @@ namespace DalvoZa.Windows.Controls
 
         private bool updateSourceOnTargetChanges = true;
         /// <summary>
-        /// Gets or sets a value indicating whether the source should be modified when changes are produced in the target (TreeDataGrid control).
+        /// Gets or sets a value indicating whether the source should be modified when changes are produced in the target (DataTreeGrid control).
         /// This property is also used as basis for source-target relationship serialization.
         /// </summary>
         public bool UpdateSourceOnTargetChanges
@@ -88,7 +88,7 @@ namespace DalvoZa.Windows.Controls
 
         private bool updateTargetOnSourceChanges;
         /// <summary>
-        /// Gets or sets a value indicating whether the target (TreeDataGrid control) should be modified when the source changes.
+        /// Gets or sets a value indicating whether the target (DataTreeGrid control) should be modified when the source changes.
         /// This property is also used as basis for source-target relationship serialization.
         /// </summary>
         public bool UpdateTargetOnSourceChanges
@@ -117,7 +117,7 @@ namespace DalvoZa.Windows.Controls
                 throw new InvalidOperationException(conversionInitializedExceptionMessage);
         }
         /// <summary>
-        /// Converts a collection of custom TreeDataGrid items provided in an arbitrary object structure to a collection of DataTreeGridItem objects that can be used in the Items property of TreeDataGrid controls.
+        /// Converts a collection of custom DataTreeGrid items provided in an arbitrary object structure to a collection of DataTreeGridItem objects that can be used in the Items property of DataTreeGrid controls.
         /// </summary>
         /// <param name="value">The content collection to convert.</param>
         /// <param name="targetType">Null.</param>
@@ -419,7 +419,7 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Converting back is not supported.
         /// </summary>
-        /// <param name="value">The target TreeDataGrid items collection to convert.</param>
+        /// <param name="value">The target DataTreeGrid items collection to convert.</param>
         /// <param name="targetType">Null.</param>
         /// <param name="parameter">Null.</param>
         /// <param name="culture">Null.</param>
