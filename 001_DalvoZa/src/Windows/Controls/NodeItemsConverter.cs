@@ -304,7 +304,7 @@ namespace DalvoZa.Windows.Controls
                 var enumerator = dataContext.GetEnumerator();
                 var targetEnumerator = target.GetEnumerator();
                 while (enumerator.MoveNext() && targetEnumerator.MoveNext()) 
-                    InitializeSourceItemChangeHandling(enumerator.Current, targetEnumerator.Current as DataTreeGridItem);
+                    InitializeSourceItemChangeHandling(enumerator.Current, targetEnumerator.Current);
             }
 
             var sourceCollection = dataContext as INotifyCollectionChanged;
