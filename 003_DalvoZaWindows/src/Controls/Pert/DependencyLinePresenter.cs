@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace DalvoZa.Windows.Controls.Pert
 {
 	/// <summary>
-	/// Placeholder control for a dependency line; it has no members of its own and relies on its
+	/// Presents a dependency line; it has no members of its own and relies on its
 	/// template and style.
 	/// </summary>
 	public class DependencyLinePresenter : Control

@@ -4,7 +4,7 @@ namespace DalvoZa.Windows.Controls.Pert
 	using System.Windows.Controls;
 
 	/// <summary>
-	/// Presents a PertChart task event (milestone).
+	/// Presents a PERT chart task event (milestone).
 	/// </summary>
 	public class TaskEventPresenter : Control
 	{
