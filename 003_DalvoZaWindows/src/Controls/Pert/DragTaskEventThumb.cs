@@ -96,7 +96,7 @@ namespace DalvoZa.Windows.Controls.Pert
                     double previousHorizontalOffset, previousVerticalOffset;
                     var dx = originalHorizontalPosition + horizontalChange;
                     var dy = originalVerticalPosition + verticalChange;
-                    double itemHeight = pertChartView.ItemHeight / 2; // process half based on tests for a more natural performance
+                    double autoScrollStep = pertChartView.ItemHeight / 2; // process half based on tests for a more natural performance
                     Point p = new Point(dx, dy);
                     isDuringInternalScrollOperation = true;
                     this.Dispatcher.BeginInvoke((ThreadStart)delegate ()
@@ -110,14 +110,14 @@ namespace DalvoZa.Windows.Controls.Pert
                             {
                                 GeneralTransform transform = this.TransformToVisual(presenter);
                                 p = transform.Transform(p);
-                                if (p.X < itemHeight)
-                                    scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset - itemHeight);
-                                if (p.X > scrollViewer.ViewportWidth - itemHeight)
-                                    scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset + itemHeight);
-                                if (p.Y < itemHeight)
-                                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - itemHeight);
-                                if (p.Y > scrollViewer.ViewportHeight - itemHeight)
-                                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + itemHeight);
+                                if (p.X < autoScrollStep)
+                                    scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset - autoScrollStep);
+                                if (p.X > scrollViewer.ViewportWidth - autoScrollStep)
+                                    scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset + autoScrollStep);
+                                if (p.Y < autoScrollStep)
+                                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - autoScrollStep);
+                                if (p.Y > scrollViewer.ViewportHeight - autoScrollStep)
+                                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + autoScrollStep);
                             }
                             catch // postpone handling exceptions when rendering engine is unavailable
                             {
