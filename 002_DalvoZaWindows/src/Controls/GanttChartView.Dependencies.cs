@@ -13,7 +13,7 @@ namespace DalvoZa.Windows.Controls
     public partial class GanttChartView : ItemsControl, IGanttChartView
     {
         /// <summary>
-        /// Adds predecessor items to the specified <see cref="GanttChartItem"/> using the specified <see cref="PredecessorsString"/> (comma separated string of item index strings and optional dependency type and optional nonnegative duration in hours for the lag or respectively a negative dependency type and duration for the lead).
+        /// Adds predecessor items to the specified <see cref="GanttChartItem"/> using the specified <paramref name="predecessorsString"/> (comma separated string of item index strings and optional dependency type and optional nonnegative duration in hours for the lag or respectively a negative dependency type and duration for the lead).
         /// </summary>
         /// <param name="item">The item to update.</param>
         /// <param name="predecessorsString">The comma separated string of item index strings and optional dependency type and optional nonnegative duration in hours for the lag or respectively a negative dependency type and duration for the lead.</param>
@@ -95,7 +95,7 @@ namespace DalvoZa.Windows.Controls
         }
 
         /// <summary>
-        /// Removes predecessor items from the specified <see cref="GanttChartItem"/> corresponding to the specified <see cref="PredecessorsString"/> (comma separated string of item index strings).
+        /// Removes predecessor items from the specified <see cref="GanttChartItem"/> corresponding to the specified <paramref name="predecessorsString"/> (comma separated string of item index strings).
         /// </summary>
         /// <param name="item">The item to update.</param>
         /// <param name="predecessorsString">The comma separated string of item index strings.</param>
