@@ -65,17 +65,17 @@ namespace DalvoZa.Windows.Controls
                         if (lagSeparatorIndex >= 0 && double.TryParse(parameters.Substring(lagSeparatorIndex + 1), NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lagValue))
                         {
                             var format = !String.IsNullOrWhiteSpace(PredecessorsStringLagFormat) ? PredecessorsStringLagFormat : "0.##";
-                            var exponent = format.IndexOf('/');
+                            var scaleSeparatorIndex = format.IndexOf('/');
                             // A zero or NaN scale falls back to 1, so the raw number is taken as
                             // hours.
                             var scale = PredecessorsStringLagScale == 0 || Double.IsNaN(PredecessorsStringLagScale) ? 1 : PredecessorsStringLagScale;
                             // A format with a '/' part multiplies the scale by the number after
                             // the slash. With "0.##/8" and scale 1, an amount of 2 becomes 16
                             // hours.
-                            if (exponent >= 0)
+                            if (scaleSeparatorIndex >= 0)
                             {
-                                scale *= Double.Parse(format.Substring(exponent + 1));
-                                format = format.Substring(0, exponent);
+                                scale *= Double.Parse(format.Substring(scaleSeparatorIndex + 1));
+                                format = format.Substring(0, scaleSeparatorIndex);
                             }
                             var lagValueScaled = lagValue * scale;
                             // With "+2" and scale 1 this is a 2 hour lag; "-2" gives a 2 hour
