@@ -502,7 +502,7 @@ namespace DalvoZa.Windows.Controls
         /// Splits the remaining work of the specified item, at the item level.
         /// </summary>
         /// <param name="item">The managed item.</param>
-        /// <param name="remainingSuffix">An optional suffix to append to the remaining work item..</param>
+        /// <param name="remainingSuffix">An optional suffix to append to the remaining work item.</param>
         /// <param name="completedSuffix">An optional suffix to append to the completed work item.</param>
         /// <returns>An item representing the remaining work, or null if there is no such.</returns>
         public GanttChartItem SplitRemainingWork(GanttChartItem item, string remainingSuffix = null, string completedSuffix = null)
@@ -718,7 +718,7 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Levels the dependent tasks resource assignments, where assignments are resources.
         /// </summary>
-        /// <param name="start">The timestamp to use for status report adjusmtent when started tasks are included.</param>
+        /// <param name="start">The timestamp to use for status report adjustment when started tasks are included.</param>
         public void LevelResources(DateTime start)
         {
             LevelResources(false, start);
