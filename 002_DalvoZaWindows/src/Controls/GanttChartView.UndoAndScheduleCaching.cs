@@ -216,12 +216,12 @@ namespace DalvoZa.Windows.Controls
                 }
                 catch { }
                 undoableOperations.Add(change);
-                var previousOperation = index >= 0 ? redoableOperations[index] : null;
-                if (previousOperation == null)
+                var nextChange = index >= 0 ? redoableOperations[index] : null;
+                if (nextChange == null)
                     break;
-                if (change.IsLinked && previousOperation.IsLinked)
+                if (change.IsLinked && nextChange.IsLinked)
                     continue;
-                if (previousOperation.DateTime - change.DateTime >= UndoLinkingTimeLimit)
+                if (nextChange.DateTime - change.DateTime >= UndoLinkingTimeLimit)
                     break;
             }
             undoUnitCount++;
