@@ -410,8 +410,8 @@ namespace DalvoZa.Windows.Controls
             var ganttChartView = scheduleChartView as GanttChartView;
             if (ganttChartView == null)
             {
-                var sdp = scheduleChartView as GanttChartDataGrid;
-                ganttChartView = sdp == null ? null : sdp.GanttChartView;
+                var dataGrid = scheduleChartView as GanttChartDataGrid;
+                ganttChartView = dataGrid == null ? null : dataGrid.GanttChartView;
             }
             if (ganttChartView == null || !ganttChartView.IsUndoEnabled)
                 return;
@@ -428,8 +428,8 @@ namespace DalvoZa.Windows.Controls
             // Get the related Gantt chart if any.
             var ganttChartView = item.GanttChartView as GanttChartView;
             if (ganttChartView == null) {
-                var gsdp = item.GanttChartView as GanttChartDataGrid;
-                ganttChartView = gsdp == null ? null : gsdp.GanttChartView;
+                var dataGrid = item.GanttChartView as GanttChartDataGrid;
+                ganttChartView = dataGrid == null ? null : dataGrid.GanttChartView;
             }
             if (ganttChartView == null || !ganttChartView.IsUndoEnabled)
                 return;
@@ -444,8 +444,8 @@ namespace DalvoZa.Windows.Controls
             // Get the related Gantt chart if any.
             var ganttChartView = item.GanttChartView as GanttChartView;
             if (ganttChartView == null) {
-                var gsdp = item.GanttChartView as GanttChartDataGrid;
-                ganttChartView = gsdp == null ? null : gsdp.GanttChartView;
+                var dataGrid = item.GanttChartView as GanttChartDataGrid;
+                ganttChartView = dataGrid == null ? null : dataGrid.GanttChartView;
             }
             if (ganttChartView == null || !ganttChartView.IsUndoEnabled)
                 return;
