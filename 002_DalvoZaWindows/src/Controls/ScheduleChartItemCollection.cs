@@ -227,7 +227,7 @@ namespace DalvoZa.Windows.Controls
             int index = this.IndexOf(task);
             if (task.ScheduleChartView != null && task.ScheduleChartView.AreHierarchyConstraintsEnabled)
             {
-                var taskListControl = (object)task.ScheduleChartView as ScheduleChartView;
+                var taskListControl = task.ScheduleChartView as ScheduleChartView;
                 // Indentation is re-clamped between its neighbours, except while an undo or redo
                 // is being replayed.
                 if (taskListControl == null || !taskListControl.isDuringUndoRedoOperation)
