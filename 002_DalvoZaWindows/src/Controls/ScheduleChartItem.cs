@@ -111,7 +111,7 @@ namespace DalvoZa.Windows.Controls
                 case NotifyCollectionChangedAction.Add: SetManagedGanttChartItems(e.NewItems); break;
                 case NotifyCollectionChangedAction.Replace:
                 case NotifyCollectionChangedAction.Reset: SetManagedGanttChartItems(managedGanttChartItems); break;
-            };
+            }
             // Without a view, the line layout, line count, height and change event are skipped
             // here, unlike when the whole collection is assigned.
             if (scheduleChartView == null)
