@@ -202,10 +202,10 @@ namespace DalvoZa.Windows.Controls
             // forwarded below.
             if (e.PropertyName == "IsHidden")
             {
-                var task = sender as ScheduleChartItem;
-                if (task != null)
+                var item = sender as ScheduleChartItem;
+                if (item != null)
                 {
-                    int index = this.IndexOf(task);
+                    int index = this.IndexOf(item);
                     // A negative index means the item is no longer managed.
                     if (index >= 0)
                     {
@@ -223,19 +223,19 @@ namespace DalvoZa.Windows.Controls
 
         private void Item_HierarchyChanged(object sender, EventArgs e)
         {
-            var task = (ScheduleChartItem)sender;
-            int index = this.IndexOf(task);
-            if (task.ScheduleChartView != null && task.ScheduleChartView.AreHierarchyConstraintsEnabled)
+            var item = (ScheduleChartItem)sender;
+            int index = this.IndexOf(item);
+            if (item.ScheduleChartView != null && item.ScheduleChartView.AreHierarchyConstraintsEnabled)
             {
-                var taskListControl = task.ScheduleChartView as ScheduleChartView;
+                var scheduleChartView = item.ScheduleChartView as ScheduleChartView;
                 // Indentation is re-clamped between its neighbours, except while an undo or redo
                 // is being replayed.
-                if (taskListControl == null || !taskListControl.isDuringUndoRedoOperation)
+                if (scheduleChartView == null || !scheduleChartView.isDuringUndoRedoOperation)
                 {
                     int indentationConstraint = index > 0 ? this[index - 1].Indentation + 1 : 0;
                     int minIndentationConstraint = index >= 0 && index < this.Count - 1 ? this[index + 1].Indentation - 1 : 0;
-                    if (task.Indentation < minIndentationConstraint) task.Indentation = minIndentationConstraint;
-                    else if (task.Indentation > indentationConstraint) task.Indentation = indentationConstraint;
+                    if (item.Indentation < minIndentationConstraint) item.Indentation = minIndentationConstraint;
+                    else if (item.Indentation > indentationConstraint) item.Indentation = indentationConstraint;
                 }
             }
             // Passing true also recomputes visibility for the moved item's following subtree.
@@ -364,24 +364,24 @@ namespace DalvoZa.Windows.Controls
 
         private void Item_ExpansionChanged(object sender, EventArgs e)
         {
-            var task = (ScheduleChartItem)sender;
-            var taskList = task.DataTreeGrid;
+            var item = (ScheduleChartItem)sender;
+            var dataTreeGrid = item.DataTreeGrid;
 
             // Updates are batched only when expanding or collapsing touches more than half the
             // grid's items; a grid that refuses BeginInit or EndInit is ignored.
-            bool beginInit = taskList != null && task.HasChildren && task.Children.Count() > taskList.Items.Count / 2;
+            bool beginInit = dataTreeGrid != null && item.HasChildren && item.Children.Count() > dataTreeGrid.Items.Count / 2;
             if (beginInit)
             {
-                try { taskList.BeginInit(); }
+                try { dataTreeGrid.BeginInit(); }
                 catch (InvalidOperationException) { }
             }
 
-            int index = this.IndexOf(task);
+            int index = this.IndexOf(item);
             UpdateVisibilityFromExpansion(index);
 
             if (beginInit)
             {
-                try { taskList.EndInit(); }
+                try { dataTreeGrid.EndInit(); }
                 catch (InvalidOperationException) { }
             }
 
@@ -470,12 +470,12 @@ namespace DalvoZa.Windows.Controls
 
         private void Item_DisplayRowIndexChanged(object sender, EventArgs e)
         {
-            var task = sender as ScheduleChartItem;
-            if (task == null) return;
+            var item = sender as ScheduleChartItem;
+            if (item == null) return;
 
-            if (task.DisplayRowIndex != null)
-                task.ActualDisplayRowIndex = task.DisplayRowIndex.Value;
-            else task.ActualDisplayRowIndex = GetDisplayedRowIndex(task);
+            if (item.DisplayRowIndex != null)
+                item.ActualDisplayRowIndex = item.DisplayRowIndex.Value;
+            else item.ActualDisplayRowIndex = GetDisplayedRowIndex(item);
         }
         /// <summary>
         /// Returns 0 when no visible item precedes the given one.
@@ -486,10 +486,10 @@ namespace DalvoZa.Windows.Controls
             int displayedRowIndex = 0;
             for (int i = index; i-- > 0; )
             {
-                ScheduleChartItem task = this.managedItems[i];
-                if (task.IsVisible)
+                ScheduleChartItem previousItem = this.managedItems[i];
+                if (previousItem.IsVisible)
                 {
-                    displayedRowIndex = task.ActualDisplayRowIndex + 1;
+                    displayedRowIndex = previousItem.ActualDisplayRowIndex + 1;
                     break;
                 }
             }
