@@ -573,16 +573,15 @@ namespace DalvoZa.Windows.Controls
 		}
 
 		/// <summary>
-		/// The parameters hide the properties of the same names, so the switch uses the values
-		/// passed in. Formatting uses the current culture, and an unknown format returns null,
+		/// Formatting uses the current culture, and an unknown format returns null,
 		/// which leaves the label empty.
 		/// </summary>
-		private string GetDateTimeString(DateTime dateTime, TimeScaleTextFormat HeaderContentFormat, ScaleType ScaleType)
+		private string GetDateTimeString(DateTime dateTime, TimeScaleTextFormat headerContentFormat, ScaleType scaleType)
 		{
-			switch (HeaderContentFormat)
+			switch (headerContentFormat)
 			{
 				case TimeScaleTextFormat.ScaleTypeDefault:
-					switch (ScaleType)
+					switch (scaleType)
 					{
 						case ScaleType.NonworkingTime: return string.Format("{0:d}", dateTime);
 						case ScaleType.Years: return string.Format("{0:yyyy}", dateTime);
