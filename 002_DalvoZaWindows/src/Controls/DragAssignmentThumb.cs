@@ -192,8 +192,7 @@ namespace DalvoZa.Windows.Controls
 						return;
 					try
 					{
-						var g = TransformToVisual(scrollContentElement);
-						p = g.Transform(p);
+						p = TransformToVisual(scrollContentElement).Transform(p);
 						if (p.Y < itemHeight)
 							scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - itemHeight);
 						if (p.Y > scrollViewer.ViewportHeight - itemHeight)
