@@ -19,7 +19,7 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Performs application-defined tasks associated with freeing, releasing, or resetting unmanaged resources.
         /// </summary>
-        /// <param name="dispose">The value indicating weather the managed resources must be released.</param>
+        /// <param name="dispose">The value indicating whether the managed resources must be released.</param>
         protected virtual void Dispose(bool dispose)
         {
             // Runs whether or not dispose is set: detaches handlers from every managed item and

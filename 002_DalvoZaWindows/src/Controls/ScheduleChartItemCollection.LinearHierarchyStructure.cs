@@ -136,7 +136,7 @@ namespace DalvoZa.Windows.Controls
         /// <summary>
         /// Gets all the leaves, the items without children.
         /// </summary>
-        /// <returns>All the leave items</returns>
+        /// <returns>All the leaf items</returns>
         public IEnumerable<ScheduleChartItem> GetLeaves()
         {
             for (int index = 0; index < Count; index++)

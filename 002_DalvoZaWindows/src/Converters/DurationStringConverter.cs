@@ -52,7 +52,7 @@ namespace DalvoZa.Windows.Converters
                 return null;
             str = str.Trim();
 
-            // Parse the argument and prepare it for convertion.
+            // Parse the argument and prepare it for conversion.
             string format = parameter != null ? (string)parameter : "0.##h";
             var targetSeparator = format.IndexOf('/');
             double formatHourValue = 1d;
