@@ -664,10 +664,10 @@ namespace DalvoZa.Windows.Controls.Pert
             {
                 // Source and target are walked together, pairing each source object with the node
                 // built from it; the walk stops at the shorter of the two.
-                var ganttChartItemEnumerator = dataContext.GetEnumerator();
-                var ganttChartItemEnumerator2 = target.GetEnumerator();
-                while (ganttChartItemEnumerator.MoveNext() && ganttChartItemEnumerator2.MoveNext())
-                    InitializeSourceItemChangeHandling(ganttChartItemEnumerator.Current, ganttChartItemEnumerator2.Current as NetworkDiagramItem, target);
+                var sourceEnumerator = dataContext.GetEnumerator();
+                var targetEnumerator = target.GetEnumerator();
+                while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
+                    InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current as NetworkDiagramItem, target);
             }
 
             INotifyCollectionChanged collection = dataContext as INotifyCollectionChanged;
@@ -745,11 +745,11 @@ namespace DalvoZa.Windows.Controls.Pert
                         RemoveNetworkDiagramItem(target, i);
                     }
                     var sourceItems = sender as IEnumerable;
-                    int index2 = 0;
+                    int sourceIndex = 0;
                     foreach (var customDescriptor in sourceItems)
                     {
-                        InsertNetworkDiagramItem(target, index2, customDescriptor);
-                        index2++;
+                        InsertNetworkDiagramItem(target, sourceIndex, customDescriptor);
+                        sourceIndex++;
                     }
                     foreach (var targetItem in target)
                         SetNetworkDiagramItemPredecessors(targetItem, target);
@@ -888,10 +888,10 @@ namespace DalvoZa.Windows.Controls.Pert
             predecessorCollection.CollectionChanged += SourcePredecessorCollection_CollectionChanged;
             // The predecessors already in the list are followed too, paired with the diagram
             // predecessors by position, as those added later are.
-            var predecessorEnumerator = predecessors.GetEnumerator();
-            var predecessorEnumerator2 = item.Predecessors.GetEnumerator();
-            while (predecessorEnumerator.MoveNext() && predecessorEnumerator2.MoveNext())
-                InitializeSourcePredecessorItemChangeHandling(predecessorEnumerator.Current, predecessorEnumerator2.Current, items);
+            var sourceEnumerator = predecessors.GetEnumerator();
+            var targetEnumerator = item.Predecessors.GetEnumerator();
+            while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
+                InitializeSourcePredecessorItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current, items);
         }
 
         /// <summary>
@@ -942,13 +942,13 @@ namespace DalvoZa.Windows.Controls.Pert
                         RemovePredecessorItem(target, i);
                     }
                     var sourceItems = sender as IEnumerable;
-                    int index2 = 0;
+                    int sourceIndex = 0;
                     foreach (var customDescriptor in sourceItems)
                     {
-                        InsertPredecessorItem(targetItemCollection, target, index2, customDescriptor);
+                        InsertPredecessorItem(targetItemCollection, target, sourceIndex, customDescriptor);
                         var dataContextItem = customDescriptor;
-                        InitializeSourcePredecessorItemChangeHandling(dataContextItem, target[index2], targetItemCollection);
-                        index2++;
+                        InitializeSourcePredecessorItemChangeHandling(dataContextItem, target[sourceIndex], targetItemCollection);
+                        sourceIndex++;
                     }
                     break;
             }
