@@ -915,8 +915,7 @@ namespace DalvoZa.Windows.Controls.Pert
                         // Each new predecessor is resolved against the full node collection of the
                         // diagram it belongs to, which was stored when its list was registered.
                         InsertPredecessorItem(targetItemCollection, target, index, customDescriptor);
-                        var dataContextItem = customDescriptor;
-                        InitializeSourcePredecessorItemChangeHandling(dataContextItem, target[index], targetItemCollection);
+                        InitializeSourcePredecessorItemChangeHandling(customDescriptor, target[index], targetItemCollection);
                         index++;
                     }
                     break;
@@ -946,8 +945,7 @@ namespace DalvoZa.Windows.Controls.Pert
                     foreach (var customDescriptor in sourceItems)
                     {
                         InsertPredecessorItem(targetItemCollection, target, sourceIndex, customDescriptor);
-                        var dataContextItem = customDescriptor;
-                        InitializeSourcePredecessorItemChangeHandling(dataContextItem, target[sourceIndex], targetItemCollection);
+                        InitializeSourcePredecessorItemChangeHandling(customDescriptor, target[sourceIndex], targetItemCollection);
                         sourceIndex++;
                     }
                     break;
