@@ -667,7 +667,7 @@ namespace DalvoZa.Windows.Controls.Pert
                 var sourceEnumerator = dataContext.GetEnumerator();
                 var targetEnumerator = target.GetEnumerator();
                 while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
-                    InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current as NetworkDiagramItem, target);
+                    InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current, target);
             }
 
             INotifyCollectionChanged collection = dataContext as INotifyCollectionChanged;

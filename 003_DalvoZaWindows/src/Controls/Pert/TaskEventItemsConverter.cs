@@ -623,7 +623,7 @@ namespace DalvoZa.Windows.Controls.Pert
 				var sourceEnumerator = dataContext.GetEnumerator();
 				var targetEnumerator = target.GetEnumerator();
 				while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
-					InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current as PertChartItem, target);
+					InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current, target);
 			}
 			var sourceCollection = dataContext as INotifyCollectionChanged;
 			if (sourceCollection != null)
