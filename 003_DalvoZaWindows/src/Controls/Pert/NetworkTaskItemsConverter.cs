@@ -30,7 +30,7 @@ namespace DalvoZa.Windows.Controls.Pert
         private string displayedColumnIndexMember;
         private string predecessorsMember;
         private string predecessorItemMember;
-        private string assignmentsAssignmentsContentMember;
+        private string assignmentsContentMember;
 
         private bool isDuringInternalSourceUpdate;
         private bool isDuringInternalTargetUpdate;
@@ -122,8 +122,8 @@ namespace DalvoZa.Windows.Controls.Pert
         /// </summary>
         public string AssignmentsContentMember
 		{
-            get { return this.assignmentsAssignmentsContentMember; }
-            set { ValidateConversionState(); this.assignmentsAssignmentsContentMember = value; }
+            get { return this.assignmentsContentMember; }
+            set { ValidateConversionState(); this.assignmentsContentMember = value; }
         }
 
         /// <summary>
