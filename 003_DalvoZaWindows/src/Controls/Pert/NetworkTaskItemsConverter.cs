@@ -232,7 +232,7 @@ namespace DalvoZa.Windows.Controls.Pert
         {
             // Nodes are created in source order, and predecessors are resolved only after all
             // nodes exist, so a task may name a successor that appears later in the list.
-            var ganttChartItems = new ObservableCollection<DalvoZa.Windows.Controls.Pert.NetworkDiagramItem>();
+            var ganttChartItems = new ObservableCollection<NetworkDiagramItem>();
             int index = 0;
             foreach (var customGanttChartItem in dataContext)
                 InsertNetworkDiagramItem(ganttChartItems, index++, customGanttChartItem);
