@@ -11,7 +11,7 @@ using System.Reflection;
 namespace DalvoZa.Windows.Controls.Pert
 {
     /// <summary>
-    /// Provides bindings capabilities for projects data with NetworkTaskItem to Network properties, instantiating both as observable collections of project item sources.
+    /// Provides bindings capabilities for projects data with NetworkDiagramItem to Network properties, instantiating both as observable collections of project item sources.
     /// </summary>
     public class NetworkTaskItemsConverter : System.Windows.Data.IValueConverter
     {
@@ -154,7 +154,7 @@ namespace DalvoZa.Windows.Controls.Pert
         }
 
         /// <summary>
-        /// Specifies the member name of the source predecessor data context that should be converted to the Item PredecessorItem's dependency property.
+        /// Specifies the member name of the source predecessor data context that should be converted to the Item NetworkPredecessorItem's dependency property.
         /// </summary>
         public string PredecessorItemMember
         {

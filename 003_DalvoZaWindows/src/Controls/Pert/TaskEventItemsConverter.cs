@@ -590,7 +590,7 @@ namespace DalvoZa.Windows.Controls.Pert
 		}
 
 		#endregion
-		#region Update Source on Target Changes
+		#region Update Target on Source Changes
 
 		/// <summary>
 		/// Maps each observed source collection to the chart collection built for it, so source
