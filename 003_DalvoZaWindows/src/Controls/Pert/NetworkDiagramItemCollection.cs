@@ -126,14 +126,14 @@ namespace DalvoZa.Windows.Controls.Pert
 				return;
 			foreach (NetworkPredecessorItem predecessorItem in item.Predecessors)
 			{
-				NetworkDiagramItem successorItem = predecessorItem.Item;
-				if (successorItem != null)
+				NetworkDiagramItem predecessor = predecessorItem.Item;
+				if (predecessor != null)
 				{
-					if (!managedSuccessorItems.ContainsKey(successorItem))
-						managedSuccessorItems.Add(successorItem, new List<NetworkDiagramItem>());
+					if (!managedSuccessorItems.ContainsKey(predecessor))
+						managedSuccessorItems.Add(predecessor, new List<NetworkDiagramItem>());
 					// The map is keyed by the predecessor: the key is the linked item and the list
 					// holds the items that follow it.
-					managedSuccessorItems[successorItem].Add(item);
+					managedSuccessorItems[predecessor].Add(item);
 				}
 			}
 		}

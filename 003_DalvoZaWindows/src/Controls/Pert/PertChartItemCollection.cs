@@ -266,9 +266,9 @@ namespace DalvoZa.Windows.Controls.Pert
                     var columnIndex = columnIndices.Any() ? columnIndices.Max() + 1 : 0;
 
                     // The available column index is the maximum column index of the predecessors starting from the minimum vacant one.
-                    var availableRowIndices = predecessorItems != null ? 
+                    var availableColumnIndices = predecessorItems != null ? 
                         (from it in predecessorItems where it.ActualRowIndex == rowIndex select it.ActualColumnIndex).Distinct() : null;
-                    var newColumnIndex = availableRowIndices != null && availableRowIndices.Any() ? availableRowIndices.Min() + 1 : (double?) null;
+                    var newColumnIndex = availableColumnIndices != null && availableColumnIndices.Any() ? availableColumnIndices.Min() + 1 : (double?) null;
                     // If the column just after the predecessor does not match the first free
                     // column, the item moves one row down and takes the column after its rightmost
                     // predecessor.
