@@ -340,7 +340,7 @@ namespace DalvoZa.Windows.Controls
         }
         #endregion
 
-        #region ItemActivated EntryArea
+        #region ItemActivated
         /// <summary>
         /// Occurs when an item is activated (usually by double click the item).
         /// </summary>
@@ -434,7 +434,7 @@ namespace DalvoZa.Windows.Controls
         }
         #endregion
 
-        #region LayoutUpdated PrepareContainerForItemOverride
+        #region PrepareContainerForItemOverride
         /// <summary>
         /// Prepares the specified element to display the specified item.
         /// </summary>
@@ -635,7 +635,7 @@ namespace DalvoZa.Windows.Controls
             }
         }
         #endregion
-        #region PreviewMouseWheel Zomm
+        #region PreviewMouseWheel Zoom
         /// <summary>
         /// Called before the MouseWheel event occurs.
         /// </summary>
