@@ -376,7 +376,7 @@ namespace DalvoZa.Windows.Controls
         #region IsVirtualizing
         /// <summary>
         /// Gets or sets a Boolean indicating whether the GanttChartView is virtualizing, in which case only visible tasks are shown.
-        /// It's a dependancy property.
+        /// It's a dependency property.
         /// </summary>
         public bool IsVirtualizing
         {
@@ -867,7 +867,7 @@ namespace DalvoZa.Windows.Controls
         #region Undo
         /// <summary>
         /// Gets or sets a Boolean indicating whether the Undo feature is enabled.
-        /// It's a dependancy property.
+        /// It's a dependency property.
         /// </summary>
         public bool IsUndoEnabled
         {
