@@ -463,12 +463,12 @@ namespace DalvoZa.Windows.Controls
             // last one before the page finish. Each pass covers one nonworking stretch up to the
             // next working time, clipped to that end.
             var start = ganttChartView.GetNextVisibleNonworkingTime(ganttChartView.TimelinePageStart, itemSchedule);
-            var page = ganttChartView.GetPreviousVisibleNonworkingTime(ganttChartView.TimelinePageFinish, itemSchedule);
-            while (start < page)
+            var end = ganttChartView.GetPreviousVisibleNonworkingTime(ganttChartView.TimelinePageFinish, itemSchedule);
+            while (start < end)
             {
                 var finish = ganttChartView.GetNextVisibleWorkingTime(start, itemSchedule);
-                if (finish > page)
-                    finish = page;
+                if (finish > end)
+                    finish = end;
                 if (finish > start)
                 {
                     var left = ganttChartView.GetPosition(start);

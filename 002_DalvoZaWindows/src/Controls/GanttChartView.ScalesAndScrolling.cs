@@ -662,7 +662,7 @@ namespace DalvoZa.Windows.Controls
                         if (IsFittingToTimelinePageEnabled && scrollContentPresenter != null)
                         {
                             var visibilitySchedule = GetVisibilitySchedule();
-                            var timelinePageEntryTime = GetEffort(TimelinePageStart, TimelinePageFinish, visibilitySchedule);
+                            var timelinePageEffort = GetEffort(TimelinePageStart, TimelinePageFinish, visibilitySchedule);
                             // The eightfold container width gives the minimum-width computation a
                             // finer granularity before it rounds down to a whole number.
                             var containerUnitWidth = Math.Max(1, scrollContentPresenter.ActualWidth) * 8;
@@ -671,7 +671,7 @@ namespace DalvoZa.Windows.Controls
                             // Example: a viewport of 800 and a page of 160 working hours give
                             // containerUnitWidth 6400 and Floor(6400*800/160)=32000, so minWidth
                             // is 32000/6400=5.
-                            minWidth = Math.Max(1, Math.Floor(containerUnitWidth * Math.Max(1, scrollContentPresenter.ActualWidth) / timelinePageEntryTime.TotalHours)) / containerUnitWidth;
+                            minWidth = Math.Max(1, Math.Floor(containerUnitWidth * Math.Max(1, scrollContentPresenter.ActualWidth) / timelinePageEffort.TotalHours)) / containerUnitWidth;
                         }
 
                         if (width < minWidth)
@@ -693,7 +693,7 @@ namespace DalvoZa.Windows.Controls
                         // raise further layout and scroll work.
                         isDuringZooming = true;
                         var visibilitySchedule = GetVisibilitySchedule();
-                        var timelinePageEntryTime = GetEffort(TimelinePageStart, TimelinePageFinish, visibilitySchedule);
+                        var timelinePageEffort = GetEffort(TimelinePageStart, TimelinePageFinish, visibilitySchedule);
                         // The mouse time and its working-time offset from DisplayedTime must be
                         // read before HourWidth changes, because GetDateTime depends on the
                         // current width.
@@ -711,8 +711,8 @@ namespace DalvoZa.Windows.Controls
                             // The page's working duration shrinks by previousWidth/width, so the
                             // page keeps roughly the same pixel width. Example: a 100h page zoomed
                             // from 10 to 20 becomes 50h.
-                            var timelinePageEntryTimeWidth = TimeSpan.FromHours(timelinePageEntryTime.TotalHours * previousWidth / width);
-                            TimelinePageFinish = GetFinish(TimelinePageStart, timelinePageEntryTimeWidth, visibilitySchedule);
+                            var timelinePageEffortWidth = TimeSpan.FromHours(timelinePageEffort.TotalHours * previousWidth / width);
+                            TimelinePageFinish = GetFinish(TimelinePageStart, timelinePageEffortWidth, visibilitySchedule);
                         }
 
                         if (IsMouseWheelZoomEnabledPreservingMousePositionTime)
