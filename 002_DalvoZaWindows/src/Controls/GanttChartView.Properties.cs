@@ -254,7 +254,7 @@ namespace DalvoZa.Windows.Controls
             Scales = new ObservableCollection<Scale>();
             MainGanttChartView = this;
             MainScheduleChartView = this as IScheduleChartView;
-            MouseDoubleClick += GanttChartView_MouseButtonClick;
+            MouseDoubleClick += GanttChartView_MouseDoubleClick;
             // DragAssignmentThumb reads the tool tip style from this instance's Resources. A merged
             // dictionary lets a style set there under the same key take precedence.
             var toolTipStyle = TryFindResource(new ComponentResourceKey(typeof(GanttChartView), "StandardToolTipStyle"));

@@ -356,7 +356,7 @@ namespace DalvoZa.Windows.Controls
                 ItemActivated(this, new ItemActivatedEventArgs(item));
         }
 
-        private void GanttChartView_MouseButtonClick(object sender, MouseButtonEventArgs e)
+        private void GanttChartView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             if (e.ChangedButton != MouseButton.Left)
                 return;
