@@ -537,7 +537,7 @@ namespace DalvoZa.Windows.Controls
         private void CoerceVisibleDay()
         {
             if (VisibleDayFinish <= VisibleDayStart)
-                VisibleDayFinish = (TimeOfDay)VisibleDayStart.Add(TimeSpan.FromTicks(1));
+                VisibleDayFinish = VisibleDayStart.Add(TimeSpan.FromTicks(1));
         }
 
         #endregion
@@ -683,7 +683,7 @@ namespace DalvoZa.Windows.Controls
             // A working day is never empty. A finish at or before the start becomes the start plus
             // one tick, and then items are coerced again.
             if (WorkingDayFinish <= WorkingDayStart)
-                WorkingDayFinish = (TimeOfDay)WorkingDayStart.Add(TimeSpan.FromTicks(1));
+                WorkingDayFinish = WorkingDayStart.Add(TimeSpan.FromTicks(1));
             CoerceVisibleTime();
             if (managedItems != null)
             {
