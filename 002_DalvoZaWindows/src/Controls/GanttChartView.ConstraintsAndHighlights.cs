@@ -41,9 +41,9 @@ namespace DalvoZa.Windows.Controls
             // task start is not read-only.
             ganttChartView.IsTaskStartOnlyThumbEnabled = ganttChartView.IsDraggingTaskStartEndsEnabled && !ganttChartView.IsTaskStartReadOnly;
         }
-        public System.Nullable<bool> AreMilestonesFinishTimes
+        public bool? AreMilestonesFinishTimes
         {
-            get => (System.Nullable<bool>)GetValue(AreMilestonesFinishTimesProperty);
+            get => (bool?)GetValue(AreMilestonesFinishTimesProperty);
             set => SetValue(AreMilestonesFinishTimesProperty, value);
         }
         private static void OnAreMilestonesFinishTimesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
