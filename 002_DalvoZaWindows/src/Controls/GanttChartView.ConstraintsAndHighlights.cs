@@ -215,11 +215,10 @@ namespace DalvoZa.Windows.Controls
                     var secondaryAdorner = new ItemAdorner { Height = ItemHeight, Background = AlternatingItemBackground, ItemSeparatorLineStroke = ItemSeparatorLinesStroke, ItemSeparatorLineStrokeThickness = ItemSeparatorLinesStroke != null ? new Thickness(0, 0, 0, 1) : new Thickness(0) };
                     for (var i = 0; i < ActualDisplayRowCount; i++)
                     {
-                        var idx = i;
                         // For example, when not inverted, rows 0, 2 and 4 get the primary adorner
                         // with no background, and rows 1 and 3 get the alternating background.
                         // Inverting swaps the two. Each parity shares one instance.
-                        adorners[i] = idx % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? primaryAdorner : secondaryAdorner;
+                        adorners[i] = i % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? primaryAdorner : secondaryAdorner;
                     }
                 }
                 else
@@ -229,8 +228,7 @@ namespace DalvoZa.Windows.Controls
                     var secondaryAdorner = new ItemAdorner { Height = ItemHeight, Background = AlternatingItemBackground, ItemSeparatorLineStroke = ItemSeparatorLinesStroke, ItemSeparatorLineStrokeThickness = ItemSeparatorLinesStroke != null ? new Thickness(0, 0, 0, 1) : new Thickness(0) };
                     for (var i = 0; i < ActualDisplayRowCount; i++)
                     {
-                        var idx = i;
-                        adorners[i] = idx % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? primaryAdorner : secondaryAdorner;
+                        adorners[i] = i % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? primaryAdorner : secondaryAdorner;
                     }
                 }
             }
@@ -248,11 +246,10 @@ namespace DalvoZa.Windows.Controls
                     if (item != null)
                     {
                         var isIndividualItemBackground = AreIndividualItemAppearanceSettingsApplied && item.ItemBackground != null;
-                        var idx = i;
                         // The first item's own background overrides the alternating pattern when
                         // individual appearance settings apply. Otherwise the primary-parity rows
                         // get no background.
-                        adorners[i] = new ItemAdorner { Height = heights.Any() ? heights.Max() : ItemHeight, Background = isIndividualItemBackground ? item.ItemBackground : idx % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? null : AlternatingItemBackground, ItemSeparatorLineStroke = ItemSeparatorLinesStroke, ItemSeparatorLineStrokeThickness = ItemSeparatorLinesStroke != null ? new Thickness(0, 0, 0, 1) : new Thickness(0) };
+                        adorners[i] = new ItemAdorner { Height = heights.Any() ? heights.Max() : ItemHeight, Background = isIndividualItemBackground ? item.ItemBackground : i % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? null : AlternatingItemBackground, ItemSeparatorLineStroke = ItemSeparatorLinesStroke, ItemSeparatorLineStrokeThickness = ItemSeparatorLinesStroke != null ? new Thickness(0, 0, 0, 1) : new Thickness(0) };
                     }
                 }
             }
@@ -266,8 +263,7 @@ namespace DalvoZa.Windows.Controls
                     if (item != null)
                     {
                         var isIndividualItemBackground = AreIndividualItemAppearanceSettingsApplied && item.ItemBackground != null;
-                        var idx = i;
-                        adorners[i] = new ItemAdorner { Height = heights.Any() ? heights.Max() : ItemHeight, Background = isIndividualItemBackground ? item.ItemBackground : idx % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? null : AlternatingItemBackground, ItemSeparatorLineStroke = ItemSeparatorLinesStroke, ItemSeparatorLineStrokeThickness = ItemSeparatorLinesStroke != null ? new Thickness(0, 0, 0, 1) : new Thickness(0) };
+                        adorners[i] = new ItemAdorner { Height = heights.Any() ? heights.Max() : ItemHeight, Background = isIndividualItemBackground ? item.ItemBackground : i % 2 == (!IsAlternatingItemBackgroundInverted ? 0 : 1) ? null : AlternatingItemBackground, ItemSeparatorLineStroke = ItemSeparatorLinesStroke, ItemSeparatorLineStrokeThickness = ItemSeparatorLinesStroke != null ? new Thickness(0, 0, 0, 1) : new Thickness(0) };
                     }
                 }
             }
