@@ -450,9 +450,9 @@ namespace DalvoZa.Windows.Controls
             if (this.isDuringInternalSourceUpdate)
                 return;
             this.isDuringInternalTargetUpdate = true;
-            var sender2 = sender as INotifyCollectionChanged;
+            var collection = sender as INotifyCollectionChanged;
             // Throws KeyNotFoundException if the sender was never registered.
-            var target = this.cachedConversions[sender2];
+            var target = this.cachedConversions[collection];
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
@@ -476,24 +476,24 @@ namespace DalvoZa.Windows.Controls
                     break;
                 case NotifyCollectionChangedAction.Remove:
                     int oldIndex = e.OldStartingIndex;
-                    int oldIndex2 = oldIndex + e.OldItems.Count;
+                    int oldEndIndex = oldIndex + e.OldItems.Count;
                     // Rows are removed from the last index down, for the same reason as in
                     // RemoveCustomItems.
-                    while (oldIndex2-- > oldIndex)
+                    while (oldEndIndex-- > oldIndex)
                     {
-                        var oldTag = target[oldIndex2].Tag;
+                        var oldTag = target[oldEndIndex].Tag;
                         this.FinalizeSourceItemChangeHandling(oldTag);
-                        this.RemoveScheduleChartItem(target, oldIndex2);
+                        this.RemoveScheduleChartItem(target, oldEndIndex);
                     }
                     break;
                 // Reset, Replace and Move rebuild every row from the current source contents.
                 default:
-                    int newIndex2 = target.Count;
-                    while (newIndex2-- > 0)
+                    int removeItemIndex = target.Count;
+                    while (removeItemIndex-- > 0)
                     {
-                        var oldTag = target[newIndex2].Tag;
+                        var oldTag = target[removeItemIndex].Tag;
                         this.FinalizeSourceItemChangeHandling(oldTag);
-                        this.RemoveScheduleChartItem(target, newIndex2);
+                        this.RemoveScheduleChartItem(target, removeItemIndex);
                     }
 
                     var dataContext = sender as IEnumerable;
