@@ -276,12 +276,12 @@ namespace DalvoZa.Windows.Controls
             {
                 if (i < Count - 1)
                 {
-                    var item2 = this[i + 1];
-                    bool hasChildren = indentation < item2.Indentation;
+                    var nextItem = this[i + 1];
+                    bool hasChildren = indentation < nextItem.Indentation;
                     if (lastItem.HasHierarchicalChildren != hasChildren)
                         lastItem.HasHierarchicalChildren = hasChildren;
                     lastItem.UpdateIsActuallyCollapsible();
-                    lastItem = item2;
+                    lastItem = nextItem;
                     indentation = lastItem.Indentation;
                 }
                 else if (lastItem != null)
