@@ -157,25 +157,25 @@ namespace DalvoZa.Windows.Controls
             }
         }
 
-        private string baselineBaselineStartMember;
+        private string baselineStartMember;
         public string BaselineStartMember
         {
-            get { return baselineBaselineStartMember; }
+            get { return baselineStartMember; }
             set
             {
                 ValidateConversionState();
-                baselineBaselineStartMember = value;
+                baselineStartMember = value;
             }
         }
 
-        private string baselineBaselineFinishMember;
+        private string baselineFinishMember;
         public string BaselineFinishMember
         {
-            get { return baselineBaselineFinishMember; }
+            get { return baselineFinishMember; }
             set
             {
                 ValidateConversionState();
-                baselineBaselineFinishMember = value;
+                baselineFinishMember = value;
             }
         }
 
