@@ -435,7 +435,7 @@ namespace DalvoZa.Windows.Controls
                 var targetEnumerator = target.GetEnumerator();
                 // Source and target are walked in step and pairing stops at the shorter one.
                 while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
-                    this.InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current as ScheduleChartItem);
+                    this.InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current);
             }
             var collection = dataContext as INotifyCollectionChanged;
             if (collection != null)
@@ -542,7 +542,7 @@ namespace DalvoZa.Windows.Controls
             if (this.isDuringInternalSourceUpdate)
                 return;
             this.isDuringInternalTargetUpdate = true;
-            var source = (object)sender;
+            var source = sender;
             // Only source objects with a registered row raise this event, so the lookup finds a
             // row.
             var item = this.cachedConvertedItems[source];

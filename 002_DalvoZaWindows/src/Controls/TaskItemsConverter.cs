@@ -717,7 +717,7 @@ namespace DalvoZa.Windows.Controls
                 // Source items and chart items are paired by position. Pairing stops at the end of
                 // the shorter sequence.
                 while (sourceEnumerator.MoveNext() && targetEnumerator.MoveNext())
-                    InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current as GanttChartItem, target);
+                    InitializeSourceItemChangeHandling(sourceEnumerator.Current, targetEnumerator.Current, target);
             }
 
             var sourceNotificationList = dataContext as INotifyCollectionChanged;
