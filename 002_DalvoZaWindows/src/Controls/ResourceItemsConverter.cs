@@ -382,8 +382,7 @@ namespace DalvoZa.Windows.Controls
                 return defaultValue;
             Type type = source.GetType();
             PropertyInfo pi = type.GetProperty(member, BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty);
-            var value = (T)pi.GetValue(source, null);
-            return value;
+            return (T)pi.GetValue(source, null);
         }
 
         /// <summary>
