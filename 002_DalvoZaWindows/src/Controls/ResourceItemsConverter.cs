@@ -147,8 +147,8 @@ namespace DalvoZa.Windows.Controls
         /// <summary>Converts data to the specified target type.</summary>
         /// <param name="value">The value to be converted.</param>
         /// <param name="targetType">The target type.</param>
-        /// <param name="parameter">The parameter for the convertion.</param>
-        /// <param name="culture">The culture for the convertion.</param>
+        /// <param name="parameter">The parameter for the conversion.</param>
+        /// <param name="culture">The culture for the conversion.</param>
         /// <returns>The converted data.</returns>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
@@ -301,7 +301,7 @@ namespace DalvoZa.Windows.Controls
             Type collectionType = list.GetType();
             Type[] arguments = collectionType.GetGenericArguments();
             if (arguments.Length != 1)
-                return; // Method supports only typed collections - assumes having one generic parameted Type
+                return; // Method supports only typed collections - assumes having one generic parameter Type
             Type itemType = arguments[0];
             foreach (ScheduleChartItem scheduleChartItem in items)
             {
@@ -327,7 +327,7 @@ namespace DalvoZa.Windows.Controls
             Type collectionType = list.GetType();
             Type[] arguments = collectionType.GetGenericArguments();
             if (arguments.Length != 1)
-                return; // Method supports only typed collections - assumes having one generic parameted Type
+                return; // Method supports only typed collections - assumes having one generic parameter Type
             Type itemType = arguments[0];
             foreach (GanttChartItem task in items)
             {
