@@ -79,12 +79,12 @@ namespace DalvoZa.Windows.Controls
                         }
                     }
                 }
-                if (this.ku != null)
+                if (this.projectInfoLoading != null)
                 {
                     // The project handler runs before the chart settings below are applied, so it
                     // sees the raw project element.
                     var pile = new ProjectXmlSerializer.ElementLoadingEventArgs { SourceElement = project };
-                    this.ku(this, pile);
+                    this.projectInfoLoading(this, pile);
                 }
 
                 // The visible week always spans Sunday to Saturday; only the working week follows
@@ -131,10 +131,10 @@ namespace DalvoZa.Windows.Controls
                                 CompletedFinish = completedFinish,
                                 IsMilestone = isMilestone,
                             };
-                            if (this.kv != null)
+                            if (this.ganttChartItemLoading != null)
                             {
                                 var pile = new GanttChartItemLoadingEventArgs { SourceElement = task, GanttChartItem = item };
-                                this.kv(this, pile);
+                                this.ganttChartItemLoading(this, pile);
                                 // The handler may swap in a different item; the swapped item is
                                 // the one stored and indexed by UID.
                                 item = pile.GanttChartItem;
@@ -154,10 +154,10 @@ namespace DalvoZa.Windows.Controls
                         var uid = resource.Element(XName.Get("UID", mppNamespace)).Value;
                         var name = resource.Element(XName.Get("Name", mppNamespace)).Value;
                         var assignableResourceName = name; // Default assignable resource name is resource name.
-                        if (this.ky != null) // Give the chance to update the assignable resource.
+                        if (this.assignableResourceInfoLoading != null) // Give the chance to update the assignable resource.
                         {
                             var pile = new ProjectXmlSerializer.AssignableResourceInfoLoadingEventArgs { SourceElement = resource, Resource = assignableResourceName };
-                            this.ky(this, pile);
+                            this.assignableResourceInfoLoading(this, pile);
                             assignableResourceName = pile.Resource;
                         }
                         assignableResourcesNames.Add(assignableResourceName);
@@ -186,10 +186,10 @@ namespace DalvoZa.Windows.Controls
                             // Text is the resource name, followed by a bracketed percent when
                             // units differ from 1, for example "Ann [50%]" for 0.5.
                             var assignmentContent = string.Format("{0}{1}{2}", resource, allocationUnits != 1 ? @" " : string.Empty, allocationUnits != 1 ? string.Format(CultureInfo.InvariantCulture, @"[{0:0.##%}]", allocationUnits) : string.Empty);
-                            if (this.kw != null)
+                            if (this.assignmentInfoLoading != null)
                             {
                                 var pile = new ProjectXmlSerializer.AssignmentInfoLoadingEventArgs { SourceElement = assignment, GanttChartItem = item, Resource = resource, AllocationUnits = allocationUnits };
-                                this.kw(this, pile);
+                                this.assignmentInfoLoading(this, pile);
                                 resource = pile.Resource;
                                 allocationUnits = pile.AllocationUnits;
                                 // The text is rebuilt so that changes the handler made to resource
@@ -252,10 +252,10 @@ namespace DalvoZa.Windows.Controls
                                     DependencyType = dependencyType,
                                     Lag = lag,
                                 };
-                                if (this.kx != null)
+                                if (this.predecessorItemLoading != null)
                                 {
                                     var pile = new ProjectXmlSerializer.PredecessorItemLoadingEventArgs { SourceElement = predecessorLink, GanttChartItem = item, PredecessorItem = predecessor };
-                                    this.kx(this, pile);
+                                    this.predecessorItemLoading(this, pile);
                                     predecessor = pile.PredecessorItem;
                                     // The handler may replace the target item too; the predecessor
                                     // is added to whichever item it returns.
@@ -286,17 +286,17 @@ namespace DalvoZa.Windows.Controls
                 Load(element);
             }
 
-            public event EventHandler<ElementLoadingEventArgs> ProjectInfoLoading { add { ku += value; } remove { ku -= value; } }
-            public event EventHandler<GanttChartItemLoadingEventArgs> GanttChartItemLoading { add { kv += value; } remove { kv -= value; } }
-            public event EventHandler<AssignmentInfoLoadingEventArgs> AssignmentInfoLoading { add { kw += value; } remove { kw -= value; } }
-            public event EventHandler<PredecessorItemLoadingEventArgs> PredecessorItemLoading { add { kx += value; } remove { kx -= value; } }
-            public event EventHandler<AssignableResourceInfoLoadingEventArgs> AssignableResourceInfoLoading { add { ky += value; } remove { ky -= value; } }
+            public event EventHandler<ElementLoadingEventArgs> ProjectInfoLoading { add { projectInfoLoading += value; } remove { projectInfoLoading -= value; } }
+            public event EventHandler<GanttChartItemLoadingEventArgs> GanttChartItemLoading { add { ganttChartItemLoading += value; } remove { ganttChartItemLoading -= value; } }
+            public event EventHandler<AssignmentInfoLoadingEventArgs> AssignmentInfoLoading { add { assignmentInfoLoading += value; } remove { assignmentInfoLoading -= value; } }
+            public event EventHandler<PredecessorItemLoadingEventArgs> PredecessorItemLoading { add { predecessorItemLoading += value; } remove { predecessorItemLoading -= value; } }
+            public event EventHandler<AssignableResourceInfoLoadingEventArgs> AssignableResourceInfoLoading { add { assignableResourceInfoLoading += value; } remove { assignableResourceInfoLoading -= value; } }
 
-            private EventHandler<ElementLoadingEventArgs> ku;
-            private EventHandler<GanttChartItemLoadingEventArgs> kv;
-            private EventHandler<AssignmentInfoLoadingEventArgs> kw;
-            private EventHandler<PredecessorItemLoadingEventArgs> kx;
-            private EventHandler<AssignableResourceInfoLoadingEventArgs> ky;
+            private EventHandler<ElementLoadingEventArgs> projectInfoLoading;
+            private EventHandler<GanttChartItemLoadingEventArgs> ganttChartItemLoading;
+            private EventHandler<AssignmentInfoLoadingEventArgs> assignmentInfoLoading;
+            private EventHandler<PredecessorItemLoadingEventArgs> predecessorItemLoading;
+            private EventHandler<AssignableResourceInfoLoadingEventArgs> assignableResourceInfoLoading;
 
             public void Save(Stream projectXmlStream)
             {
