@@ -83,8 +83,8 @@ namespace DalvoZa.Windows.Controls
                 {
                     // The project handler runs before the chart settings below are applied, so it
                     // sees the raw project element.
-                    var pile = new ProjectXmlSerializer.ElementLoadingEventArgs { SourceElement = project };
-                    this.projectInfoLoading(this, pile);
+                    var e = new ProjectXmlSerializer.ElementLoadingEventArgs { SourceElement = project };
+                    this.projectInfoLoading(this, e);
                 }
 
                 // The visible week always spans Sunday to Saturday; only the working week follows
@@ -133,11 +133,11 @@ namespace DalvoZa.Windows.Controls
                             };
                             if (this.ganttChartItemLoading != null)
                             {
-                                var pile = new GanttChartItemLoadingEventArgs { SourceElement = task, GanttChartItem = item };
-                                this.ganttChartItemLoading(this, pile);
+                                var e = new GanttChartItemLoadingEventArgs { SourceElement = task, GanttChartItem = item };
+                                this.ganttChartItemLoading(this, e);
                                 // The handler may swap in a different item; the swapped item is
                                 // the one stored and indexed by UID.
-                                item = pile.GanttChartItem;
+                                item = e.GanttChartItem;
                             }
                             result.Add(item);
                             // A repeated task UID makes Add throw, leaving the load unfinished.
@@ -156,9 +156,9 @@ namespace DalvoZa.Windows.Controls
                         var assignableResourceName = name; // Default assignable resource name is resource name.
                         if (this.assignableResourceInfoLoading != null) // Give the chance to update the assignable resource.
                         {
-                            var pile = new ProjectXmlSerializer.AssignableResourceInfoLoadingEventArgs { SourceElement = resource, Resource = assignableResourceName };
-                            this.assignableResourceInfoLoading(this, pile);
-                            assignableResourceName = pile.Resource;
+                            var e = new ProjectXmlSerializer.AssignableResourceInfoLoadingEventArgs { SourceElement = resource, Resource = assignableResourceName };
+                            this.assignableResourceInfoLoading(this, e);
+                            assignableResourceName = e.Resource;
                         }
                         assignableResourcesNames.Add(assignableResourceName);
                         // A repeated resource UID throws here, after the name was already added to
@@ -188,10 +188,10 @@ namespace DalvoZa.Windows.Controls
                             var assignmentContent = string.Format("{0}{1}{2}", resource, allocationUnits != 1 ? @" " : string.Empty, allocationUnits != 1 ? string.Format(CultureInfo.InvariantCulture, @"[{0:0.##%}]", allocationUnits) : string.Empty);
                             if (this.assignmentInfoLoading != null)
                             {
-                                var pile = new ProjectXmlSerializer.AssignmentInfoLoadingEventArgs { SourceElement = assignment, GanttChartItem = item, Resource = resource, AllocationUnits = allocationUnits };
-                                this.assignmentInfoLoading(this, pile);
-                                resource = pile.Resource;
-                                allocationUnits = pile.AllocationUnits;
+                                var e = new ProjectXmlSerializer.AssignmentInfoLoadingEventArgs { SourceElement = assignment, GanttChartItem = item, Resource = resource, AllocationUnits = allocationUnits };
+                                this.assignmentInfoLoading(this, e);
+                                resource = e.Resource;
+                                allocationUnits = e.AllocationUnits;
                                 // The text is rebuilt so that changes the handler made to resource
                                 // or units show up.
                                 assignmentContent = string.Format("{0}{1}{2}", resource, allocationUnits != 1 ? @" " : string.Empty, allocationUnits != 1 ? string.Format(CultureInfo.InvariantCulture, @"[{0:0.##%}]", allocationUnits) : string.Empty);
@@ -254,12 +254,12 @@ namespace DalvoZa.Windows.Controls
                                 };
                                 if (this.predecessorItemLoading != null)
                                 {
-                                    var pile = new ProjectXmlSerializer.PredecessorItemLoadingEventArgs { SourceElement = predecessorLink, GanttChartItem = item, PredecessorItem = predecessor };
-                                    this.predecessorItemLoading(this, pile);
-                                    predecessor = pile.PredecessorItem;
+                                    var e = new ProjectXmlSerializer.PredecessorItemLoadingEventArgs { SourceElement = predecessorLink, GanttChartItem = item, PredecessorItem = predecessor };
+                                    this.predecessorItemLoading(this, e);
+                                    predecessor = e.PredecessorItem;
                                     // The handler may replace the target item too; the predecessor
                                     // is added to whichever item it returns.
-                                    item = pile.GanttChartItem;
+                                    item = e.GanttChartItem;
                                 }
                                 item.Predecessors.Add(predecessor);
                             }
