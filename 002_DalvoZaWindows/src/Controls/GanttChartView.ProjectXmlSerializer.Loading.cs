@@ -36,8 +36,8 @@ namespace DalvoZa.Windows.Controls
 
                 // Determine working days and hours.
                 var calendarId = project.Element(XName.Get("CalendarUID", mppNamespace)) != null ? project.Element(XName.Get("CalendarUID", mppNamespace)).Value : null;
-                var visibleWeekStart = DayOfWeek.Sunday;
-                var visibleWeekFinish = DayOfWeek.Saturday;
+                var workingWeekStart = DayOfWeek.Sunday;
+                var workingWeekFinish = DayOfWeek.Saturday;
                 var visibleDayStart = TimeSpan.Zero;
                 var visibleDayDuration = TimeSpan.FromDays(1);
                 var calendars = project.Element(XName.Get("Calendars", mppNamespace));
@@ -57,9 +57,9 @@ namespace DalvoZa.Windows.Controls
                         var workingWeekStartDay = workingWeekDays.First();
                         // DayType counts Sunday as 1, so subtracting one maps it onto DayOfWeek;
                         // DayType 2 becomes Monday (1).
-                        visibleWeekStart = (DayOfWeek)(XmlConvert.ToInt32(workingWeekStartDay.Element(XName.Get("DayType", mppNamespace)).Value) - 1);
+                        workingWeekStart = (DayOfWeek)(XmlConvert.ToInt32(workingWeekStartDay.Element(XName.Get("DayType", mppNamespace)).Value) - 1);
                         var workingWeekFinishDay = workingWeekDays.Last();
-                        visibleWeekFinish = (DayOfWeek)(XmlConvert.ToInt32(workingWeekFinishDay.Element(XName.Get("DayType", mppNamespace)).Value) - 1);
+                        workingWeekFinish = (DayOfWeek)(XmlConvert.ToInt32(workingWeekFinishDay.Element(XName.Get("DayType", mppNamespace)).Value) - 1);
                         // The working hours of the first working day stand for every day of the
                         // week; later days with other hours are not read.
                         var workingTimes = workingWeekStartDay.Element(XName.Get("WorkingTimes", mppNamespace)).Elements(XName.Get("WorkingTime", mppNamespace));
@@ -91,8 +91,8 @@ namespace DalvoZa.Windows.Controls
                 // the calendar.
                 this.control.VisibleWeekStart = DayOfWeek.Sunday;
                 this.control.VisibleWeekFinish = DayOfWeek.Saturday;
-                this.control.WorkingWeekStart = visibleWeekStart;
-                this.control.WorkingWeekFinish = visibleWeekFinish;
+                this.control.WorkingWeekStart = workingWeekStart;
+                this.control.WorkingWeekFinish = workingWeekFinish;
                 this.control.VisibleDayStart = this.control.WorkingDayStart = (TimeOfDay)visibleDayStart;
                 this.control.VisibleDayFinish = this.control.WorkingDayFinish = (TimeOfDay)(visibleDayStart + visibleDayDuration);
 
@@ -221,9 +221,9 @@ namespace DalvoZa.Windows.Controls
                                 var predecessorItem = resultByUID[predecessorUID];
                                 // Type codes: 0 finish-finish, 1 finish-start, 2 start-finish, 3
                                 // start-start; any other value gives Unknown.
-                                int i = XmlConvert.ToInt32(predecessorLink.Element(XName.Get("Type", mppNamespace)).Value);
+                                int linkType = XmlConvert.ToInt32(predecessorLink.Element(XName.Get("Type", mppNamespace)).Value);
                                 DependencyType dependencyType;
-                                switch (i)
+                                switch (linkType)
                                 {
                                     case 3: // SS.
                                         dependencyType = DependencyType.StartStart;
@@ -270,15 +270,15 @@ namespace DalvoZa.Windows.Controls
                 // Items must be assigned before the project start is asked for, since that start
                 // is derived from the loaded items.
                 this.control.Items = result;
-                var start2 = control.GetProjectStart();
+                var projectStart = control.GetProjectStart();
                 // The start is capped at today, so a project starting later still opens on the
                 // current date.
-                if (start2 >= DateTime.Today)
-                    start2 = DateTime.Today;
+                if (projectStart >= DateTime.Today)
+                    projectStart = DateTime.Today;
                 // The timeline page runs from a week before that date to three months and a day
                 // after it.
-                this.control.SetTimelinePage(start2.AddDays(-7), start2.AddDays(1).AddMonths(3));
-                this.control.ScrollTo(start2.AddDays(-1));
+                this.control.SetTimelinePage(projectStart.AddDays(-7), projectStart.AddDays(1).AddMonths(3));
+                this.control.ScrollTo(projectStart.AddDays(-1));
             }
             public void Load(string projectXml)
             {
