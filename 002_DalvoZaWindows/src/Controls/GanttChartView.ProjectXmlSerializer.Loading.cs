@@ -282,8 +282,7 @@ namespace DalvoZa.Windows.Controls
             }
             public void Load(string projectXml)
             {
-                var element = XDocument.Parse(projectXml);
-                Load(element);
+                Load(XDocument.Parse(projectXml));
             }
 
             public event EventHandler<ElementLoadingEventArgs> ProjectInfoLoading { add { projectInfoLoading += value; } remove { projectInfoLoading -= value; } }

@@ -103,9 +103,6 @@ namespace DalvoZa.Windows.Controls
 					foreach (var assignment in assignedItem.Assignments.ResourceAssignments)
 						if (!resources.Contains(assignment.Key))
 							resources.Add(assignment.Key);
-				// This is the same map as itemEffortsLeftMap under another name, not a separate
-				// copy.
-				var resourceEffortsLeft = itemEffortsLeftMap;
 				// Milestones get no assignment entries. Each share of effort is the item's total
 				// multiplied by the allocation, rounded to whole milliseconds; for example, 8 h at
 				// 0.5 gives 4 h. The Indexes value is (task index - 1) * resource count + resource
@@ -118,7 +115,7 @@ namespace DalvoZa.Windows.Controls
 									 from e in it.Assignments.ResourceAssignments
 									 let effortPart = TimeSpan.FromMilliseconds(Math.Round(itemEffortMap[it].TotalMilliseconds * e.Value))
 									 let actualEffortPart = TimeSpan.FromMilliseconds(Math.Round(itemActualEffortMap[it].TotalMilliseconds * e.Value))
-									 let resourceEffortLeftPart = TimeSpan.FromMilliseconds(Math.Round(resourceEffortsLeft[it].TotalMilliseconds * e.Value))
+									 let resourceEffortLeftPart = TimeSpan.FromMilliseconds(Math.Round(itemEffortsLeftMap[it].TotalMilliseconds * e.Value))
 									 select
 									  SaveAssignmentInfo(it, e.Key, e.Value, AssignmentXmlTemplate, new Dictionary<string, string>()
 									 {
@@ -157,7 +154,7 @@ namespace DalvoZa.Windows.Controls
 				// been fully collected. Tasks, resources and assignments fill their own sections of
 				// the project template, where the load reads them; the fragments of a section are
 				// joined with no separator between them.
-				var xml = FillTemplate(ProjectXmlTemplate, new Dictionary<string, string>()
+				return FillTemplate(ProjectXmlTemplate, new Dictionary<string, string>()
 				{
 					{ "ProjectStart", XmlConvert.ToString(projectStart, "yyyy-MM-ddTHH:mm:ss") },
 					{ "DayStart", dayStart },
@@ -169,7 +166,6 @@ namespace DalvoZa.Windows.Controls
 					{ "Resources", string.Concat(resourceResult.ToArray()) },
 					{ "Assignments", string.Concat(assignmentResult.ToArray()) },
 				});
-				return xml;
 			}
 
             /// <summary>
