@@ -29,7 +29,7 @@ namespace DalvoZa.Windows.Controls
 
             // Prepare the remaining data structures used for resource leveling
             // Prepare a task-resources dictionary allowing to quickly find resources consumed by tasks
-            var tasksResources = new Dictionary<GanttChartItem, List<GanttChartItem>>();
+            var tasksPredecessors = new Dictionary<GanttChartItem, List<GanttChartItem>>();
             var tasksResourcesUnits = new Dictionary<GanttChartItem, Dictionary<string, double>>();
             // Only leaf tasks with at least one assignment are leveled. Summary tasks follow their
             // children.
@@ -38,7 +38,7 @@ namespace DalvoZa.Windows.Controls
                 {
                     // The leaf predecessors of a task are stored here; they are what the pass loop
                     // checks as dependencies.
-                    tasksResources.Add(item, GetLeafPredecessors(item).ToList());
+                    tasksPredecessors.Add(item, GetLeafPredecessors(item).ToList());
                     // Assignments with zero or negative units take no capacity and are left out of
                     // the load calculation.
                     tasksResourcesUnits.Add(item, GetAssignments(item).Where(item2 => item2.Value > 0).ToDictionary(item2 => item2.Key, item2 => item2.Value));
@@ -48,7 +48,7 @@ namespace DalvoZa.Windows.Controls
             // to find the earliest moment the resource has enough free capacity for them.
             var resourcesLoadCalendars = new Dictionary<string, Dictionary<double, DateTime>>();
             // Next, sort task to be resource leveled by their dependency
-            for (var count = tasksResources.Count; count > 0; )
+            for (var count = tasksPredecessors.Count; count > 0; )
             {
                 // Create a copy of the processed tasks for this pass
                 var currentProcessedTasks = new List<GanttChartItem>();
@@ -57,7 +57,7 @@ namespace DalvoZa.Windows.Controls
                 var priorityAligned = true;
 
                 // Go through all identified tasks to level resources, in order then by priority
-                foreach (var task in tasksResources.Keys.OrderByDescending(t => t.LevelingPriority))
+                foreach (var task in tasksPredecessors.Keys.OrderByDescending(t => t.LevelingPriority))
                 {
                     // Check dependencies
                     var dependenciesMet = true; // Until proven otherwise
@@ -65,8 +65,8 @@ namespace DalvoZa.Windows.Controls
                     // Predecessors without assignments were already placed by
                     // EnsureDependencyConstraints and are taken into account by
                     // GetConstrainedStart.
-                    foreach (var dependentTask in tasksResources[task])
-                        if (tasksResources.ContainsKey(dependentTask) && !currentProcessedTasks.Contains(dependentTask))
+                    foreach (var predecessorTask in tasksPredecessors[task])
+                        if (tasksPredecessors.ContainsKey(predecessorTask) && !currentProcessedTasks.Contains(predecessorTask))
                         {
                             dependenciesMet = false;
                             break;
@@ -182,12 +182,12 @@ namespace DalvoZa.Windows.Controls
 
                 // Remove tasks that have been processed as part of this pass
                 foreach (var task in currentProcessedTasks)
-                    tasksResources.Remove(task);
+                    tasksPredecessors.Remove(task);
                 // If none removed, that means that a task has a circular reference to a parent - so bail out
-                if (tasksResources.Count == count)
+                if (tasksPredecessors.Count == count)
                     return;
                 // Continue with next pass because there are further tasks left to be level
-                count = tasksResources.Count;
+                count = tasksPredecessors.Count;
             }
         }
 
