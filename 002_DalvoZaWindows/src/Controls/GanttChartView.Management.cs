@@ -85,9 +85,8 @@ namespace DalvoZa.Windows.Controls
                         if (resourcesLoadCalendars.ContainsKey(taskResource))
                         {
                             var resourceLoadCalendar = resourcesLoadCalendars[taskResource];
-                            foreach (var resourceLoadCalendarKey in resourceLoadCalendar.Keys)
+                            foreach (var resourceLoad in resourceLoadCalendar.Keys)
                             {
-                                var resourceLoad = (double)resourceLoadCalendarKey;
                                 // The task's units fit on top of this load level if the sum stays
                                 // within the resource quantity, which is 1 (100%) when no quantity
                                 // is configured. For example, with a load of 0.5, task units of
@@ -136,9 +135,8 @@ namespace DalvoZa.Windows.Controls
                         // The task's own units form a load level on their own, lasting until the
                         // task finishes.
                         resourceLoadCalendarItems.Add(taskResourceUnits, taskFinish);
-                        foreach (var key in resourceLoadCalendar.Keys)
+                        foreach (var load in resourceLoadCalendar.Keys)
                         {
-                            var load = (double)key;
                             var loadTime = resourceLoadCalendar[load];
                             // Loads that end before this task starts do not overlap it and produce
                             // no combined level. A started task that kept its start is measured
@@ -159,9 +157,8 @@ namespace DalvoZa.Windows.Controls
                         }
                         // Merging keeps, for each load level, the latest end time seen, so a level
                         // is never shortened by a later task.
-                        foreach (var key in resourceLoadCalendarItems.Keys)
+                        foreach (var load in resourceLoadCalendarItems.Keys)
                         {
-                            var load = (double)key;
                             var newLoadTime = resourceLoadCalendarItems[load];
                             if (!resourceLoadCalendar.ContainsKey(load))
                                 resourceLoadCalendar.Add(load, newLoadTime);
