@@ -595,8 +595,7 @@ namespace DalvoZa.Windows.Controls
             {
                 if (!String.IsNullOrEmpty(ganttChartItem.AssignmentsContent as string))
                     ganttChartItem.AssignmentsContent = String.Empty; // Remove percentage from unassigned items
-                var task = ganttChartItem.Tag as GanttChartItem;
-                var originalTask = task;
+                var originalTask = ganttChartItem.Tag as GanttChartItem;
                 if (originalTask != null)
                     foreach (var otherScheduleChartItem in scheduleChartItem.ScheduleChartView.Items)
                         if (otherScheduleChartItem != scheduleChartItem && otherScheduleChartItem.GanttChartItems != null)
@@ -660,8 +659,7 @@ namespace DalvoZa.Windows.Controls
                                     var index = s.IndexOf('%');
                                     if (index >= 0)
                                         s = s.Substring(0, index).Trim();
-                                    var value = Double.Parse(s, CultureInfo.InvariantCulture);
-                                    unitUsage = value / 100; ;
+                                    unitUsage = Double.Parse(s, CultureInfo.InvariantCulture) / 100;
                                 }
                                 // The resource name is taken from the row content, not from its
                                 // tag.
