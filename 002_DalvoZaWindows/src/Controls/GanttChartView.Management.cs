@@ -41,7 +41,7 @@ namespace DalvoZa.Windows.Controls
                     tasksPredecessors.Add(item, GetLeafPredecessors(item).ToList());
                     // Assignments with zero or negative units take no capacity and are left out of
                     // the load calculation.
-                    tasksResourcesUnits.Add(item, GetAssignments(item).Where(item2 => item2.Value > 0).ToDictionary(item2 => item2.Key, item2 => item2.Value));
+                    tasksResourcesUnits.Add(item, GetAssignments(item).Where(a => a.Value > 0).ToDictionary(a => a.Key, a => a.Value));
                 }
             // Each resource gets a load calendar that maps a load level (the sum of assigned
             // units) to the latest time until which that level stays in use. Later tasks read it
@@ -572,8 +572,8 @@ namespace DalvoZa.Windows.Controls
                 if (ganttChartItem.BarVisibility == Visibility.Visible)
                 {
                     var originalGanttChartItem = ganttChartItem.Tag as GanttChartItem;
-                    bool matchingNonVisible(GanttChartItem i) { return i != ganttChartItem && i.BarVisibility == Visibility.Visible && (i.Tag as GanttChartItem) == originalGanttChartItem; }
-                    foreach (var otherGanttChartItem in scheduleChartItem.GanttChartItems.Where(matchingNonVisible))
+                    bool isOtherVisibleCopy(GanttChartItem i) { return i != ganttChartItem && i.BarVisibility == Visibility.Visible && (i.Tag as GanttChartItem) == originalGanttChartItem; }
+                    foreach (var otherGanttChartItem in scheduleChartItem.GanttChartItems.Where(isOtherVisibleCopy))
                     {
                         ganttChartItem.BarVisibility = Visibility.Collapsed;
                         if (!String.IsNullOrEmpty(otherGanttChartItem.AssignmentsContent as string))
