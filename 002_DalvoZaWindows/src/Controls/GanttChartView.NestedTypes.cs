@@ -274,12 +274,12 @@ namespace DalvoZa.Windows.Controls
                     // Math.IEEERemainder rounds to the nearest quotient and can return a negative
                     // value. With a height of 500, a header of 50 and an ItemHeight of 22, it
                     // gives 450 - 21*22 = -12, and adding ItemHeight turns that into 10.
-                    double remainingHeightForParallelLayering = Control.AreIndividualItemHeightsApplied ? 0 : Math.IEEERemainder(viewportSize.Height - Control.HeaderHeight, Control.ItemHeight);
+                    double remainderHeight = Control.AreIndividualItemHeightsApplied ? 0 : Math.IEEERemainder(viewportSize.Height - Control.HeaderHeight, Control.ItemHeight);
                     // A negative IEEE remainder is moved into the range [0, ItemHeight), so the
                     // usable height is rounded down to whole rows and never up.
-                    if (remainingHeightForParallelLayering < 0)
-                        remainingHeightForParallelLayering += Control.ItemHeight;
-                    double limitedViewportHeight = viewportSize.Height - remainingHeightForParallelLayering;
+                    if (remainderHeight < 0)
+                        remainderHeight += Control.ItemHeight;
+                    double limitedViewportHeight = viewportSize.Height - remainderHeight;
                     // Both dimensions are kept at least 1, so a tiny page or a header taller than
                     // the page never gives a zero or negative viewport to the export length
                     // calculations.
@@ -319,10 +319,10 @@ namespace DalvoZa.Windows.Controls
                 // A negative page number gives a missing page instead of indexing the export.
                 if (pageNumber < 0)
                     return DocumentPage.Missing;
-                double remainingHeightForParallelLayering = Control.AreIndividualItemHeightsApplied ? 0 : Math.IEEERemainder(viewportSize.Height - Control.HeaderHeight, Control.ItemHeight);
-                if (remainingHeightForParallelLayering < 0)
-                    remainingHeightForParallelLayering += Control.ItemHeight;
-                double limitedViewportHeight = viewportSize.Height - remainingHeightForParallelLayering;
+                double remainderHeight = Control.AreIndividualItemHeightsApplied ? 0 : Math.IEEERemainder(viewportSize.Height - Control.HeaderHeight, Control.ItemHeight);
+                if (remainderHeight < 0)
+                    remainderHeight += Control.ItemHeight;
+                double limitedViewportHeight = viewportSize.Height - remainderHeight;
                 var limitedViewportSize = new Size(Math.Max(1, viewportSize.Width), Math.Max(1, limitedViewportHeight));
                 int verticalLength = Control.GetExportVerticalLength(limitedViewportSize);
                 int horizontalLength = Control.GetExportHorizontalLength(limitedViewportSize);
