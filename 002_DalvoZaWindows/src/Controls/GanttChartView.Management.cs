@@ -76,7 +76,7 @@ namespace DalvoZa.Windows.Controls
                         priorityAligned = false;
                         continue;
                     }
-                    // If the dependencies are met, than process and level resources
+                    // If the dependencies are met, then process and level resources
                     var constrainedStart = GetConstrainedStart(task, includeStartedTasks, start);
                     var taskResources = tasksResourcesUnits[task];
                     foreach (var taskResource in taskResources.Keys)
@@ -183,7 +183,7 @@ namespace DalvoZa.Windows.Controls
                 // If none removed, that means that a task has a circular reference to a parent - so bail out
                 if (tasksPredecessors.Count == count)
                     return;
-                // Continue with next pass because there are further tasks left to be level
+                // Continue with next pass because there are further tasks left to be leveled
                 count = tasksPredecessors.Count;
             }
         }

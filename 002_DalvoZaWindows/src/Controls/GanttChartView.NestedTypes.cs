@@ -46,7 +46,7 @@ namespace DalvoZa.Windows.Controls
             public Brush ItemSeparatorLineStroke { get; internal set; }
 
             /// <summary>
-            /// Returns the item separator line stroke thichness.
+            /// Returns the item separator line stroke thickness.
             /// </summary>
             public Thickness ItemSeparatorLineStrokeThickness { get; internal set; }
         }
@@ -434,13 +434,13 @@ namespace DalvoZa.Windows.Controls
         {
             #region Initialization
             /// <summary>
-            /// Initializes a new instance of the <see cref="ProjectXmlSerializer"/> class and associates the it with the specified <see cref="GanttChartView"/> control.
+            /// Initializes a new instance of the <see cref="ProjectXmlSerializer"/> class and associates it with the specified <see cref="GanttChartView"/> control.
             /// </summary>
             /// <param name="control">The control that is to be associated with the new serializer.</param>
             public ProjectXmlSerializer(GanttChartView control) : this((IGanttChartView)control, null) { }
 
             /// <summary>
-            /// Initializes a new instance of the <see cref="ProjectXmlSerializer"/> class and associates the it with the specified <see cref="GanttChartView"/> control.
+            /// Initializes a new instance of the <see cref="ProjectXmlSerializer"/> class and associates it with the specified <see cref="GanttChartView"/> control.
             /// </summary>
             /// <param name="control">The control that is to be associated with the new serializer.</param>
             /// <param name="assignableResources">Specifies the resource names that are to be imported from the specified stream.</param>
