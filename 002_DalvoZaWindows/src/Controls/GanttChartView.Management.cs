@@ -793,14 +793,14 @@ namespace DalvoZa.Windows.Controls
         #endregion
 
         #region Loading and saving members
-        /// <summary>Reads the stream Pconfigured Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
+        /// <summary>Reads the stream Project XML Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
         /// <param name="stream">A stream containing the project data document.</param>
         public void LoadProjectXml(Stream stream)
         {
             LoadProjectXml(stream, (IList<string>)null);
         }
 
-        /// <summary>Reads the stream PConfigured Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
+        /// <summary>Reads the stream Project XML Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
         /// <param name="stream">A stream containing the project data document.</param>
         /// <param name="assignableResources">A collection of commonly used resource names.</param>
         public void LoadProjectXml(Stream stream, IList<string> assignableResources)
@@ -811,14 +811,14 @@ namespace DalvoZa.Windows.Controls
             stream.Close();
         }
 
-        /// <summary>Reads the XML document containing PConfigured Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
+        /// <summary>Reads the XML document containing Project XML Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
         /// <param name="document">An XML document containing the project data document.</param>
         public void LoadProjectXml(XDocument document)
         {
             LoadProjectXml(document, (IList<string>)null);
         }
 
-        /// <summary>Reads the XML document containing PConfigured Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
+        /// <summary>Reads the XML document containing Project XML Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
         /// <param name="document">An XML document containing the project data document.</param>
         /// <param name="assignableResources">A collection of commonly used resource names.</param>
         public void LoadProjectXml(XDocument document, IList<string> assignableResources)
@@ -827,7 +827,7 @@ namespace DalvoZa.Windows.Controls
             xmlSerializer.Load(document);
         }
 
-        /// <summary>Reads the XML string containing PConfigured Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
+        /// <summary>Reads the XML string containing Project XML Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
         /// <param name="xml">The XML string describing project data containing XML data for task attributes.</param>
         /// <seealso cref="GetProjectXml()"/>
         public void LoadProjectXml(string xml)
@@ -835,7 +835,7 @@ namespace DalvoZa.Windows.Controls
             LoadProjectXml(xml, (IList<string>)null);
         }
 
-        /// <summary>Reads the XML string containing PConfigured Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
+        /// <summary>Reads the XML string containing Project XML Gantt chart project data along with included XML data for task attributes into the current Gantt chart view <see cref="Items"/> collection.</summary>
         /// <param name="xml">The XML string describing project data containing XML data for task attributes.</param>
         /// <param name="assignableResources">A collection of commonly used resource names.</param>
         public void LoadProjectXml(string xml, IList<string> assignableResources)
