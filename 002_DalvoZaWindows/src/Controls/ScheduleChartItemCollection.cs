@@ -303,12 +303,12 @@ namespace DalvoZa.Windows.Controls
             {
                 if (i < this.Count - 1)
                 {
-                    var item2 = this[i + 1];
-                    bool hasChildren = indentation < item2.Indentation;
+                    var nextItem = this[i + 1];
+                    bool hasChildren = indentation < nextItem.Indentation;
                     if (lastItem.HasChildren != hasChildren)
                         lastItem.HasChildren = hasChildren;
                     lastItem.UpdateIsActuallyCollapsible();
-                    lastItem = item2;
+                    lastItem = nextItem;
                     indentation = lastItem.Indentation;
                 }
                 else if (lastItem != null)
@@ -350,9 +350,9 @@ namespace DalvoZa.Windows.Controls
                 int j = i - 1;
                 for (; j >= 0; j--)
                 {
-                    var item2 = this[j];
+                    var precedingItem = this[j];
                     // The parent is the nearest preceding item with lower indentation.
-                    if (item2.Indentation < indentation) break;
+                    if (precedingItem.Indentation < indentation) break;
                 }
 
                 var parent = j >= 0 ? this[j] : null;
